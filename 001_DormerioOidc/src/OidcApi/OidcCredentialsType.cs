@@ -1,0 +1,10 @@
+using System.Text.Json.Serialization;
+
+namespace Dormerio.Oidc.OidcApi
+{
+    public enum OidcCredentialsType
+    {
+        [JsonPropertyName("password")]
+        Password,
+    }
+}

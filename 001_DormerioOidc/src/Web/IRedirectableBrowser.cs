@@ -1,0 +1,9 @@
+using IdentityModel.OidcClient.Browser;
+
+namespace Dormerio.Oidc.Web
+{
+    public interface IRedirectableBrowser : IBrowser
+    {
+        string RedirectUri { get; }
+    }
+}
