@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using PPAttrib;
 
 namespace Dormebex.NUtilLibrary
 {

@@ -37,7 +37,7 @@ namespace Dormebex.NUtilLibrary
             }
             else
             {
-                fileCompression = BinaryCompress.none;
+                fileCompression = BinaryCompress.Default;
             }
 
 
@@ -85,7 +85,7 @@ namespace Dormebex.NUtilLibrary
             }
             else
             {
-                fileCompression = BinaryCompress.none;
+                fileCompression = BinaryCompress.Default;
             }
 
             // bestimme das Extrema in Form der Min/MAX-Werte.
@@ -127,7 +127,7 @@ namespace Dormebex.NUtilLibrary
             }
             else
             {
-                fileCompression = BinaryCompress.none;
+                fileCompression = BinaryCompress.Default;
             }
 
 
@@ -186,7 +186,7 @@ namespace Dormebex.NUtilLibrary
             }
             else
             {
-                fileCompression = BinaryCompress.none;
+                fileCompression = BinaryCompress.Default;
             }
 
             
@@ -239,7 +239,7 @@ namespace Dormebex.NUtilLibrary
             }
             else
             {
-                fileCompression = BinaryCompress.none;
+                fileCompression = BinaryCompress.Default;
             }
 
             // bestimme das Extrema in Form der Min/MAX-Werte.
@@ -309,7 +309,7 @@ namespace Dormebex.NUtilLibrary
             }
             else
             {
-                fileCompression = BinaryCompress.none;
+                fileCompression = BinaryCompress.Default;
             }
 
             // bestimme das Extrema in Form der Min/MAX-Werte.
@@ -401,7 +401,7 @@ namespace Dormebex.NUtilLibrary
             }
             else
             {
-                fileCompression = BinaryCompress.none;
+                fileCompression = BinaryCompress.Default;
             }
 
             // Counts the stored points without applying any matrix, since a transform does not
