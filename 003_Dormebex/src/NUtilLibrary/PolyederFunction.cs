@@ -338,7 +338,7 @@ namespace Dormebex.NUtilLibrary
                     if (!eines.Contains(Math.Abs(dieFace[i]) - 1))
                         eines.Add(Math.Abs(dieFace[i]) - 1);
             removeEdges.Clear();
-            for (int i = pOut.edge.Count - 1; i > 0; i--)
+            for (int i = pOut.edge.Count - 1; i >= 0; i--)
             {
                 if (!eines.Contains(i))
                     removeEdges.Add(i);
