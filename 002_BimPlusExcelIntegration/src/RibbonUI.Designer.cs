@@ -14,6 +14,17 @@ namespace BimPlusExcelIntegration
         internal Microsoft.Office.Tools.Ribbon.RibbonLabel copyrightInfo;
         internal Microsoft.Office.Tools.Ribbon.RibbonLabel Username;
         internal Microsoft.Office.Tools.Ribbon.RibbonLabel Projekt;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton LoginButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton LogoutButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton ImportTypeButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton ImportIssuesButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton ConnectSheetsButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton UpdateWorkSheetsButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton SaveCurrentButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton SaveAllButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton ShowProjectSelection;
+        internal Microsoft.Office.Tools.Ribbon.RibbonToggleButton ShowViewerButton;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton linkButton;
 
         protected override void Dispose(bool disposing)
         {

@@ -132,6 +132,9 @@ namespace BimPlusExcelIntegration
             _typePropertieValuesDictionary = new Dictionary<Type, Dictionary<DtObject, Dictionary<string, object>>>();
             _typeExcelExporterDictionary = new Dictionary<Type, ExcelExporter>();
             _deletedOrChangedTypeColumns = new List<Type>();
+            _ribbonUI = Globals.Ribbons.Ribbon1;
+            _addInSettings = AddInSettings.Load();
+            _useFreeAttributes = _addInSettings.UseFreeAttributes;
 
             _taskPane = null;
             _integrationBase = new IntegrationBase(
@@ -325,7 +328,8 @@ namespace BimPlusExcelIntegration
                             // next steps after login
                             CheckWorkBookProperties();
                         }
-                        ribbonUI.Login.Label = @"Logout";
+                        ribbonUI.LoginButton.Label = @"Logout";
+                        ribbonUI.Username.Label = _userName = _integrationBase.UserName;
                     }
                 }
             }
@@ -342,6 +346,43 @@ namespace BimPlusExcelIntegration
         public void OnConnectSheetsButton_Click()
         {
             StartConnectSheetsToBimPlus();
+        }
+
+        public void OnLogoutButton(bool showQuestion)
+        {
+            if (!_integrationBase.IsLoggedIn || (showQuestion && !ShowLogoutQuestion()))
+                return;
+
+            if (BimPlus.Client.Integration.Login.LoginForm.Logout(_integrationBase))
+            {
+                ShowDiconnectedUI();
+                StoreDataAndDeleteSheets(true);
+            }
+        }
+
+        public void OnImportTypeButton_Click()
+        {
+            if (_currentProject is null || IsInEditModeMessage())
+                return;
+
+            if (!FindTeamFromProject(_integrationBase.CurrentProject))
+                return;
+
+            if (Models.Count == 0)
+            {
+                ShowNoModelMessage();
+                return;
+            }
+
+            // IntBase must be set before the dialog's model is selected, which loads the element types.
+            var typeFilterDialog = new TypeFilterDialog { IntBase = _integrationBase, Models = Models, UseFreeAttributes = _useFreeAttributes };
+            new System.Windows.Interop.WindowInteropHelper(typeFilterDialog).Owner = Handle;
+            if (typeFilterDialog.ShowDialog() != true || typeFilterDialog.Result == null || typeFilterDialog.SelectedDivision == null)
+                return;
+
+            _useFreeAttributes = typeFilterDialog.UseFreeAttributes;
+            ImportBuildingTypes(typeFilterDialog.SelectedDivision, typeFilterDialog.Result.Keys.ToList());
+            UpdateConnectSheetsButtonState();
         }
 
         public void OnUpdateWorkSheetsButton_Click()
@@ -944,6 +985,163 @@ namespace BimPlusExcelIntegration
 
 
 #region Actions
+        /// <summary>
+        /// Writes one sheet per type with the objects of the model, in its building structure.
+        /// </summary>
+        private void ImportBuildingTypes(DtoDivision model, List<Type> types)
+        {
+            _layerTypeObjectsDictionary = GetLayerTypeObjectsDictionary(model);
+
+            // needed for paget focus/sheet order/...
+            var oldSheets = GetOldSheetsDictionary();
+            Worksheet lastSheet = null;
+            foreach (var type in types)
+            {
+                Application.StatusBar = GetReadingObjectsCaption(type);
+                var buildingStructure = new BuildingStructure(_integrationBase, model, type, _useFreeAttributes);
+                if (buildingStructure.ObjectList == null)
+                {
+                    ShowNoDataMessage(type);
+                    continue;
+                }
+
+                var items = buildingStructure.ObjectList;
+                var freeAttributes = GetObjectData(type, _useFreeAttributes, ref items);
+                lastSheet = ImportBuildingType(items, type, buildingStructure.BuildingStructureList, freeAttributes, buildingStructure) ?? lastSheet;
+            }
+            Application.StatusBar = "";
+
+            // restore old sheets (focus, grid, ...)
+            RestoreOldSheets(oldSheets, lastSheet);
+        }
+
+        /// <summary>
+        /// The project's issues; each issue whose rights are known gets the container of the
+        /// properties the user may edit.
+        /// </summary>
+        private List<DtoIssue> ReadIssuesAndProperties(Dictionary<Guid, PropertyContainer> editablePropertiesDictionary)
+        {
+            Application.StatusBar = _importIssuesMessage;
+            try
+            {
+                var issues = _integrationBase.ApiCore.Issues.GetDtoIssues(_currentProject.Id) ?? new List<DtoIssue>();
+                if (_userCanEdit)
+                {
+                    foreach (var issue in issues.Where(i => i.Rights != null))
+                    {
+                        editablePropertiesDictionary[issue.Id] = new PropertyContainer(issue.Rights);
+                    }
+                }
+                return issues;
+            }
+            finally
+            {
+                Application.StatusBar = "";
+            }
+        }
+
+        /// <summary>
+        /// Reconnects a saved Bimplus workbook: loads its project when another one is current, then
+        /// imports each saved sheet anew beside the old one (renamed with the old-sheet suffix) and
+        /// carries the user's outer cells and formulas over.
+        /// </summary>
+        private void CheckWorkBookProperties(bool showQuestions = true)
+        {
+            var workBook = Application.ActiveWorkbook;
+            if (workBook == null || !new ExcelExporter(Application, _userCanEdit).IsBimPlusWorkbook())
+            {
+                UpdateConnectSheetsButtonState();
+                return;
+            }
+
+            var connector = new SavedSheetsConnector(Application, null, _typeExcelExporterDictionary, _currentProject?.Id ?? Guid.Empty);
+            var savedProjectId = connector.GetSavedProjectId(workBook);
+            if (savedProjectId == Guid.Empty)
+                return;
+
+            if (!IsProjectEqualsId(_integrationBase.CurrentProject, savedProjectId))
+            {
+                if (showQuestions && ShowLoadAssociatedProjectQuestion())
+                {
+                    var project = _integrationBase.ApiCore.Projects.GetShortProject(savedProjectId);
+                    if (project == null || !FindTeamFromProject(project))
+                    {
+                        ShowAssociatedProjectNotFound();
+                        return;
+                    }
+                    // The project change goes on with connecting the sheets (EventHandlerCoreOnProjectChanged).
+                    _integrationBase.CurrentProject = project;
+                    ShowAssociatedProjectLoaded(project.Name);
+                }
+                return;
+            }
+
+            var savedProperties = connector.GetSavedProperties(workBook);
+            var sheetNames = string.Join(", ", savedProperties.Values.Select(p => p.First().SheetName));
+            if (savedProperties.Count == 0 || (showQuestions && !ShowConnectSheetsToBimPlusQuestion(sheetNames)))
+                return;
+
+            _oldBimPlusSheets = new List<Worksheet>();
+            Worksheet lastSheet = null;
+            foreach (var saved in savedProperties)
+            {
+                var oldSheet = ExcelExporter.GetWorksheets(workBook).FirstOrDefault(s => s.Name == saved.Value.First().SheetName);
+                if (oldSheet == null)
+                    continue;
+
+                var attributeRecords = SavedSheetsConnector.GetConnectorProperties(saved.Value, SavedSheetsConnector.AttributeName);
+                var isIssueSheet = saved.Key == typeof(DtoIssue).ToString();
+                var type = isIssueSheet ? typeof(DtoIssue) : DbObjectList.GetType(GetShortTypeName(saved.Key));
+                var model = Models.FirstOrDefault(m => m.Name == new ExcelExporter(Application, _userCanEdit).GetWorksheetProperty(oldSheet, "Model") as string);
+                if (type == null || (!isIssueSheet && model == null))
+                    continue;
+
+                var issueExporter = new IssueExporter(Application, _currentProject.Id, _integrationBase, _userName, _userCanEdit);
+                var oldData = isIssueSheet ? issueExporter.AnalyzeStoredSheet(oldSheet, attributeRecords) : BuildingTypeExporter.AnalyzeStoredSheet(oldSheet, attributeRecords);
+                var outerCells = ExcelExporter.GetOuterCells(oldSheet, oldData.ExcelSheetValues.BimPlusArea);
+
+                // The old sheet stays beside the new one until the next save, and is no type sheet any more.
+                oldSheet.Name += _oldSheetSuffix;
+                oldSheet.CustomProperties.OfType<CustomProperty>().First(p => p.Name == "Type").Delete();
+                _oldBimPlusSheets.Add(oldSheet);
+
+                Worksheet newSheet;
+                if (isIssueSheet)
+                {
+                    var editablePropertiesDictionary = new Dictionary<Guid, PropertyContainer>();
+                    newSheet = ImportIssues(ReadIssuesAndProperties(editablePropertiesDictionary), editablePropertiesDictionary);
+                }
+                else
+                {
+                    _layerTypeObjectsDictionary = GetLayerTypeObjectsDictionary(model);
+                    var buildingStructure = new BuildingStructure(_integrationBase, model, type, _useFreeAttributes);
+                    var items = buildingStructure.ObjectList;
+                    var freeAttributes = GetObjectData(type, _useFreeAttributes, ref items);
+                    newSheet = ImportBuildingType(items, type, buildingStructure.BuildingStructureList, freeAttributes, buildingStructure);
+                }
+                if (newSheet == null)
+                    continue;
+
+                var newData = isIssueSheet ? issueExporter.AnalyzeStoredSheet(newSheet, attributeRecords) : BuildingTypeExporter.AnalyzeStoredSheet(newSheet, attributeRecords);
+                ExcelExporter.FillReconnectedOuterCells(newSheet, outerCells, oldData, newData);
+                var formulasToCheck = ExcelExporter.FillReconnectedFormulaCells(newSheet, oldData, newData);
+                if (!string.IsNullOrEmpty(formulasToCheck))
+                {
+                    ShowFormulasToCheck(type.Name, formulasToCheck);
+                }
+                lastSheet = newSheet;
+            }
+
+            ExcelExporter.TrySelectWorkSheet(lastSheet);
+            CheckSaveButtons();
+            UpdateConnectSheetsButtonState();
+        }
+
+        private void _integrationBase_ApplicationException(object sender, BimPlusEventArgs e)
+        {
+            Trace.WriteLine("Bimplus: " + e.Value);
+        }
+
         private void StartConnectSheetsToBimPlus()
         {
             if (ShowConnectSheetsToBimPlusQuestion())
@@ -1907,7 +2105,7 @@ namespace BimPlusExcelIntegration
 
             issueExporter.SetIdIndices(idColumnIndex,  propertyIndex, rowIndex);
 
-            Worksheet issueSheet = null;
+            Worksheet issueSheet = GetSheet(type);
 
             // save the values of the issues
 

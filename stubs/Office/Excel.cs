@@ -720,7 +720,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public CustomProperty Add(string Name, object Value)
         {
-            var property = new CustomProperty(Name, Value);
+            var property = new CustomProperty(this, Name, Value);
             Items.Add(property);
             _workbook.Saved = false;
             return property;
@@ -731,11 +731,16 @@ namespace Microsoft.Office.Interop.Excel
 
     public class CustomProperty
     {
-        internal CustomProperty(string name, object value)
+        private readonly CustomProperties _owner;
+
+        internal CustomProperty(CustomProperties owner, string name, object value)
         {
+            _owner = owner;
             Name = name;
             Value = value;
         }
+
+        public void Delete() => _owner.Items.Remove(this);
 
         public string Name { get; }
         public dynamic Value { get; }

@@ -20,8 +20,6 @@ using System.Runtime.CompilerServices;
 using BimPlus.Sdk.Utilities;
 using BimPlus.LightCaseClient;
 using System.Windows.Forms;
-using BimPlusExcelIntegration.Configurations;
-using BimPlusExcelIntegration.Forms;
 
 namespace BimPlusExcelIntegration.Classes
 {
@@ -609,7 +607,7 @@ namespace BimPlusExcelIntegration.Classes
         public static Excel.Range GetIdentityIdentifierRange(Excel.Range cells)
         {
             Excel.Range idRange = null;
-            using (BimPlus.Client.TraceCodeTime trace = new BimPlus.Client.TraceCodeTime("Search", "GetIdentityIdentifierRange", TracingLevel.Info))
+            using (TraceCodeTime trace = new TraceCodeTime("Search", "GetIdentityIdentifierRange", TracingLevel.Info))
             {
                 foreach (Excel.Range cell in cells)
                 {

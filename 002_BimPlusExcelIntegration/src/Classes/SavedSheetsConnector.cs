@@ -1,6 +1,5 @@
 using BimPlus.Sdk.Data.DbCore;
 using BimPlus.Sdk.Data.TenantDto;
-using BimPlusExcelIntegration.Classes.Exporter.Type;
 using Microsoft.Office.Interop.Excel;
 using System;
 using System.Collections.Generic;
