@@ -57,11 +57,8 @@ namespace BimPlus.Sdk.Api
             return result;
         }
 
-        public List<DtoSubscription> GetSubscriptions(Guid teamId)
-        {
-            var _ = User;
-            return Subscriptions.Of(teamId);
-        }
+        /// <summary>The team's subscriptions; the licence service answers without a session.</summary>
+        public List<DtoSubscription> GetSubscriptions(Guid teamId) => Subscriptions.Of(teamId);
 
         public List<DtoClientTeam> GetTeams()
         {

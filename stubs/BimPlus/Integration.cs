@@ -12,6 +12,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using BimPlus.Sdk.Api;
+using BimPlus.Sdk.Data.Analysis;
 using BimPlus.Sdk.Data.Setting;
 using BimPlus.Sdk.Data.TenantDto;
 using BimPlus.Sdk.Message;
@@ -90,10 +91,10 @@ namespace BimPlus.Client.Integration
             return true;
         }
 
+        /// <summary>Ends the session; the last team stays known, as the client library keeps it.</summary>
         public void Logout()
         {
             CurrentProject = null;
-            _currentTeam = null;
             UserName = null;
         }
     }
@@ -166,8 +167,18 @@ namespace BimPlus.Client.Integration.Login
                     if (integrationBase.SignIn(user.Text, password.Text)) form.DialogResult = DialogResult.OK;
                     else message.Text = "Wrong e-mail or password.";
                 };
-                return Task.FromResult(form.ShowDialog() == DialogResult.OK);
+                if (form.ShowDialog() != DialogResult.OK)
+                    return Task.FromResult(false);
             }
+            // The sign-in service admits a product only with a valid subscription of the team.
+            var valid = Subscriptions.Of(integrationBase.CurrentTeam.Id).Any(s => s.Status == "valid" || s.ExpirationDate >= DateTime.Now);
+            if (!valid)
+            {
+                integrationBase.Logout();
+                MessageBox.Show("There is no valid licence (" + subscription + ") for the team " + integrationBase.CurrentTeam.Name + ".",
+                    "Licence", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+            return Task.FromResult(valid);
         }
 
         public static bool Logout(IntegrationBase integrationBase)

@@ -77,9 +77,22 @@ namespace Microsoft.Office.Tools
         public void EndInit() { }
 
         /// <summary>As VSTO does by default: one instance of each ribbon class of the add-in's assembly.</summary>
-        protected virtual RibbonBase[] CreateRibbonObjects() => GetType().Assembly.GetTypes()
+        protected virtual RibbonBase[] CreateRibbonObjects() => LoadableTypes(GetType().Assembly)
             .Where(t => typeof(RibbonBase).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
             .Select(t => (RibbonBase)Activator.CreateInstance(t)).ToArray();
+
+        /// <summary>The assembly's types that can be loaded here (a type whose base is missing is skipped).</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
+            }
+        }
 
         void StandIn.IEntryPoint.Initialize() => Initialize();
         RibbonBase[] StandIn.IEntryPoint.CreateRibbonObjects() => CreateRibbonObjects();
@@ -150,8 +163,11 @@ namespace Microsoft.Office.Tools.Excel
 
         public RibbonFactory GetRibbonFactory() => _ribbonFactory;
 
+        /// <summary>The task panes of the add-in, for the host to show.</summary>
+        public CustomTaskPaneCollection CustomTaskPanes { get; private set; }
+
         public CustomTaskPaneCollection CreateCustomTaskPaneCollection(IServiceProvider serviceProvider, IHostItemProvider hostItemProvider,
-            string primaryCookie, string identifier, object containerComponent) => new CustomTaskPaneCollection();
+            string primaryCookie, string identifier, object containerComponent) => CustomTaskPanes = new CustomTaskPaneCollection();
 
         public SmartTagCollection CreateSmartTagCollection(IServiceProvider serviceProvider, IHostItemProvider hostItemProvider,
             string primaryCookie, string identifier, object containerComponent) => new SmartTagCollection();
