@@ -1007,7 +1007,8 @@ namespace BimPlusExcelIntegration
 
                 var items = buildingStructure.ObjectList;
                 var freeAttributes = GetObjectData(type, _useFreeAttributes, ref items);
-                lastSheet = ImportBuildingType(items, type, buildingStructure.BuildingStructureList, freeAttributes, buildingStructure) ?? lastSheet;
+                // The attributes follow the id column and the building structure's levels.
+                lastSheet = ImportBuildingType(items, type, buildingStructure.BuildingStructureList, freeAttributes, buildingStructure, 1, buildingStructure.Depth + 1) ?? lastSheet;
             }
             Application.StatusBar = "";
 
@@ -1117,7 +1118,7 @@ namespace BimPlusExcelIntegration
                     var buildingStructure = new BuildingStructure(_integrationBase, model, type, _useFreeAttributes);
                     var items = buildingStructure.ObjectList;
                     var freeAttributes = GetObjectData(type, _useFreeAttributes, ref items);
-                    newSheet = ImportBuildingType(items, type, buildingStructure.BuildingStructureList, freeAttributes, buildingStructure);
+                    newSheet = ImportBuildingType(items, type, buildingStructure.BuildingStructureList, freeAttributes, buildingStructure, 1, buildingStructure.Depth + 1);
                 }
                 if (newSheet == null)
                     continue;

@@ -31,6 +31,7 @@ namespace ExcelHost
             Text = "Excel (stand-in) - " + Workbook.FullName;
             Size = new Size(1100, 700);
             Application.SaveAsDialog = AskSaveAsFileName;
+            Application.Hwnd = (int)Handle;
             Controls.Add(_tabs);
             Controls.Add(_side);
             Controls.Add(_ribbon);

@@ -48,7 +48,8 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic ActiveSheet => ActiveWorkbook?.ActiveSheet;
         public Window ActiveWindow { get; }
         public Range ActiveCell => (ActiveWorkbook?.ActiveSheet as Worksheet)?.ActiveCell;
-        public int Hwnd => 0;
+        /// <summary>Excel's main window: the host's, set by the host.</summary>
+        public int Hwnd { get; set; }
         public dynamic StatusBar { get; set; }
         public bool DisplayAlerts { get; set; } = true;
 
@@ -254,6 +255,9 @@ namespace Microsoft.Office.Interop.Excel
         public Dictionary<string, object> Font = new Dictionary<string, object>();
 
         public bool IsEmpty => Value == null && Formula == null && ID == null && ValidationList == null;
+
+        /// <summary>A new cell with this cell's format.</summary>
+        public Cell WithFormat() => new Cell { Locked = Locked, NumberFormat = NumberFormat, InteriorColor = InteriorColor, Font = new Dictionary<string, object>(Font) };
     }
 
     public class Worksheet : _Worksheet
@@ -261,6 +265,10 @@ namespace Microsoft.Office.Interop.Excel
         internal const int MaxRow = 1048576, MaxColumn = 16384;
         internal readonly Dictionary<(int Row, int Column), Cell> CellMap = new Dictionary<(int, int), Cell>();
         internal readonly HashSet<int> HiddenColumns = new HashSet<int>();
+
+        /// <summary>The format that formatting the whole sheet gave; new cells start with it.</summary>
+        internal Cell DefaultCell = new Cell();
+        internal readonly List<(int Row, int Column, int LastRow, int LastColumn)> MergedAreas = new List<(int, int, int, int)>();
         private readonly Workbook _workbook;
         private string _name;
         private XlSheetVisibility _visible = XlSheetVisibility.xlSheetVisible;
@@ -350,7 +358,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             if (!CellMap.TryGetValue((row, column), out var cell) && create)
             {
-                cell = new Cell();
+                cell = DefaultCell.WithFormat();
                 CellMap[(row, column)] = cell;
             }
             return cell;
@@ -367,6 +375,7 @@ namespace Microsoft.Office.Interop.Excel
             ["splitRow"] = SplitRow,
             ["splitColumn"] = SplitColumn,
             ["hiddenColumns"] = new JArray(HiddenColumns),
+            ["defaultLocked"] = DefaultCell.Locked,
             ["customProperties"] = new JArray(CustomProperties.Items.Select(p => new JObject { ["name"] = p.Name, ["value"] = JToken.FromObject((object)p.Value) })),
             ["cells"] = new JArray(CellMap.Where(c => !c.Value.IsEmpty || !c.Value.Locked).Select(c => new JObject
             {
@@ -393,6 +402,7 @@ namespace Microsoft.Office.Interop.Excel
                 SplitColumn = (int)json["splitColumn"]
             };
             sheet.HiddenColumns.UnionWith(json["hiddenColumns"].Values<int>());
+            sheet.DefaultCell.Locked = (bool)json["defaultLocked"];
             foreach (var property in (JArray)json["customProperties"])
             {
                 sheet.CustomProperties.Add((string)property["name"], ((JValue)property["value"]).Value);
@@ -512,8 +522,11 @@ namespace Microsoft.Office.Interop.Excel
         private void Set(Action<Cell> change)
         {
             // Whole rows or columns only touch the cells that exist; a single cell or block is filled.
+            // Formatting the whole sheet also formats the cells made later.
             foreach (var cell in Existing((long)(LastRow - Row + 1) * Width <= 100000))
                 change(cell);
+            if (Row == 1 && Column == 1 && LastRow == Worksheet.MaxRow && LastColumn == Worksheet.MaxColumn)
+                change(_sheet.DefaultCell);
             _sheet.Changed();
         }
 
@@ -532,6 +545,12 @@ namespace Microsoft.Office.Interop.Excel
             {
                 object stored = value is int || value is long || value is short || value is float || value is decimal ? Convert.ToDouble(value) : (object)value;
                 if (stored is string s && s.Length == 0) stored = null;
+                if (_sheet.MergedAreas.Contains((Row, Column, LastRow, LastColumn)))
+                {
+                    // A merged area holds its value in its first cell.
+                    ((Range)this[1, 1]).Value = stored;
+                    return;
+                }
                 Set(cell =>
                 {
                     cell.Value = stored;
@@ -599,7 +618,7 @@ namespace Microsoft.Office.Interop.Excel
         internal void SetValidation(string list) => Set(cell => cell.ValidationList = list);
 
         public object AutoFit() => true;
-        public void Merge(object Across = null) { }
+        public void Merge(object Across = null) => _sheet.MergedAreas.Add((Row, Column, LastRow, LastColumn));
         public object AutoFilter(object Field = null, object Criteria1 = null, XlAutoFilterOperator Operator = XlAutoFilterOperator.xlAnd, object Criteria2 = null, object VisibleDropDown = null) => true;
 
         public object Select()

@@ -26,6 +26,7 @@ namespace BimPlusExcelIntegration.Tests
         public static readonly Guid TeamId = new Guid("8a5b0000-0000-4000-8000-000000000001");
         public static readonly Guid ProjectId = new Guid("8a5b0000-0000-4000-8000-00000000000a");
         public static readonly Guid Wall1 = new Guid("8a5b0000-0000-4000-8000-0000000000c9");
+        public static readonly Guid Wall2 = new Guid("8a5b0000-0000-4000-8000-0000000000ca");
         public static readonly Guid Issue1 = new Guid("8a5b0000-0000-4000-8000-000000000190");
         public static readonly Guid Issue2 = new Guid("8a5b0000-0000-4000-8000-000000000191");
 
@@ -37,10 +38,13 @@ namespace BimPlusExcelIntegration.Tests
             File.WriteAllText(DataFile, data.ToString());
             Environment.SetEnvironmentVariable("BIMPLUS_DATA_FILE", DataFile);
             Subscriptions.Revoke(TeamId);
-            Application = new Excel.Application();
+            Application = new Excel.Application { Hwnd = (int)_window.Handle };
             if (workbookFile != null) Application.Open(workbookFile);
             Loader = new AddInLoader(Application);
         }
+
+        /// <summary>Excel's main window, which owns the add-in's messages.</summary>
+        private readonly Form _window = new Form();
 
         public string DataFile { get; }
         public Excel.Application Application { get; }
@@ -50,7 +54,8 @@ namespace BimPlusExcelIntegration.Tests
         public IntegrationBase Integration => Field<IntegrationBase>("_integrationBase");
         public JObject Data => JObject.Parse(File.ReadAllText(DataFile));
 
-        public T Field<T>(string name) => (T)typeof(ThisAddIn).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AddIn);
+        public T Field<T>(string name) => (T)(typeof(ThisAddIn).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(AddIn)
+            ?? typeof(ThisAddIn).GetProperty(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AddIn));
 
         public object Call(string method, params object[] arguments) =>
             typeof(ThisAddIn).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(AddIn, arguments);
@@ -106,6 +111,7 @@ namespace BimPlusExcelIntegration.Tests
         public void Dispose()
         {
             File.Delete(DataFile);
+            _window.Dispose();
         }
     }
 
