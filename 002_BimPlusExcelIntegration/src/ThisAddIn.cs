@@ -393,7 +393,7 @@ namespace BimPlusExcelIntegration
             var excelExporter = new ExcelExporter(Application, _userCanEdit);
             if (excelExporter.IsBimPlusWorkbook())
             {
-                StoreDataAndDeleteSheets(true, true);
+                StoreDataAndDeleteSheets(false, true);
 
                 var workBook = Application.ActiveWorkbook;
                 if (workBook != null && workBook.Saved)

@@ -80,21 +80,35 @@ namespace BimPlus.Sdk.Utilities
     internal sealed class DataStore
     {
         private readonly string _path;
+        private ServerData _data;
+        private DateTime _readAt;
 
-        private DataStore(string path)
-        {
-            _path = path;
-            Data = JsonConvert.DeserializeObject<ServerData>(File.ReadAllText(path));
-        }
+        private DataStore(string path) => _path = path;
 
         /// <summary>The store that the latest IntegrationBase opened.</summary>
         public static DataStore Current { get; private set; }
 
-        public ServerData Data { get; }
+        /// <summary>The server's data, read again whenever the file changed since it was last read or saved.</summary>
+        public ServerData Data
+        {
+            get
+            {
+                if (_data == null || File.GetLastWriteTimeUtc(_path) != _readAt)
+                {
+                    _data = JsonConvert.DeserializeObject<ServerData>(File.ReadAllText(_path));
+                    _readAt = File.GetLastWriteTimeUtc(_path);
+                }
+                return _data;
+            }
+        }
 
         public static DataStore Open(string path) => Current = new DataStore(path);
 
-        public void Save() => File.WriteAllText(_path, JsonConvert.SerializeObject(Data, Formatting.Indented));
+        public void Save()
+        {
+            File.WriteAllText(_path, JsonConvert.SerializeObject(Data, Formatting.Indented));
+            _readAt = File.GetLastWriteTimeUtc(_path);
+        }
 
         /// <summary>A copy, as a server answers: changing it changes nothing until it is sent back.</summary>
         public static T Copy<T>(T value) => value == null ? default : JToken.FromObject(value).ToObject<T>();

@@ -775,7 +775,7 @@ namespace BimPlusExcelIntegration.Classes
 
             storedConnectorData.UsedCellsList = GetUsedCellsList(storedConnectorData.Worksheet);
 
-            List<Excel.Range> idColumnIndicators = storedConnectorData.UsedCellsList.Where(c => c.Value != null && c.Value == _identityIdentifier).ToList();
+            List<Excel.Range> idColumnIndicators = storedConnectorData.UsedCellsList.Where(c => c.ID == _identityIdentifier).ToList();
             // Exactly one marker cell is taken as the id header without checking the values under
             // it.
             if (idColumnIndicators.Count == 1)
