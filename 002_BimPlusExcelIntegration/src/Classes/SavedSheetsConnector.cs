@@ -108,7 +108,7 @@ namespace BimPlusExcelIntegration.Classes
                             if (idRange!=null && idRange.Column >= 1 && idRange.Row >= 1)
                             {
                                 Type itemType;
-                                itemType = WorksheetType(sheet);
+                                itemType = Globals.ThisAddIn.WorksheetType(sheet);
                                 if (itemType != null)
                                 {
                                     // If no exporter is registered for the type, this is the
