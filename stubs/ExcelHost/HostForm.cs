@@ -18,7 +18,7 @@ namespace ExcelHost
     public sealed class HostForm : Form
     {
         private readonly AddInLoader _loader;
-        private readonly FlowLayoutPanel _ribbon = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 125 };
+        private readonly FlowLayoutPanel _ribbon = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 140, WrapContents = false, AutoScroll = true };
         private readonly TabControl _tabs = new TabControl { Dock = DockStyle.Fill };
         private readonly FlowLayoutPanel _side = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 260, FlowDirection = FlowDirection.TopDown };
         private readonly Dictionary<RibbonControl, Control> _ribbonControls = new Dictionary<RibbonControl, Control>();
@@ -29,7 +29,7 @@ namespace ExcelHost
         {
             _loader = loader;
             Text = "Excel (stand-in) - " + Workbook.FullName;
-            Size = new Size(1100, 700);
+            Size = new Size(1250, 760);
             Application.SaveAsDialog = AskSaveAsFileName;
             Application.Hwnd = (int)Handle;
             Controls.Add(_tabs);
