@@ -201,11 +201,9 @@ namespace BimPlusExcelIntegration.Tests
         [Fact]
         public void SaveCurrentWorksheet_SendsTheEditedAttributes()
         {
-            using (var session = new AddInSession())
+            using (var session = AddInSession.Imported())
             {
-                session.LogIn();
-                session.SelectProject();
-                var sheet = session.ImportWalls();
+                var sheet = session.Sheet("Wall");
                 AddInSession.Cell(sheet, "Height", AddInSession.Wall1).Value = 3.5;
 
                 session.Click("SaveCurrentButton");
@@ -286,11 +284,9 @@ namespace BimPlusExcelIntegration.Tests
         [Fact]
         public void BeforeDelete_OffersToSendTheChangesOfTheSheet()
         {
-            using (var session = new AddInSession())
+            using (var session = AddInSession.Imported())
             {
-                session.LogIn();
-                session.SelectProject();
-                var sheet = session.ImportWalls();
+                var sheet = session.Sheet("Wall");
                 AddInSession.Cell(sheet, "Height", AddInSession.Wall1).Value = 4.25;
 
                 using (var dialogs = Dialogs.Answer(Dialogs.Yes))
@@ -306,11 +302,9 @@ namespace BimPlusExcelIntegration.Tests
         [Fact]
         public void BeforeClose_OffersToSendTheChanges()
         {
-            using (var session = new AddInSession())
+            using (var session = AddInSession.Imported())
             {
-                session.LogIn();
-                session.SelectProject();
-                var sheet = session.ImportWalls();
+                var sheet = session.Sheet("Wall");
                 AddInSession.Cell(sheet, "LoadBearing", AddInSession.Wall2).Value = "TRUE";
 
                 using (Dialogs.Answer(Dialogs.Yes))

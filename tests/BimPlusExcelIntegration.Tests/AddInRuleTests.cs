@@ -15,16 +15,6 @@ namespace BimPlusExcelIntegration.Tests
     /// <summary>The rules and branches that the add-in's jobs rest on.</summary>
     public class AddInRuleTests
     {
-        private static AddInSession Imported(bool issues = false)
-        {
-            var session = new AddInSession();
-            session.LogIn();
-            session.SelectProject();
-            session.ImportWalls();
-            if (issues) session.Click("ImportIssuesButton");
-            return session;
-        }
-
         private static JToken Wall(AddInSession session, Guid id) =>
             session.Data["Objects"].First(o => (Guid)o["Id"] == id)["AttributeGroups"]["Element"];
 
@@ -33,7 +23,7 @@ namespace BimPlusExcelIntegration.Tests
         [Fact]
         public void TypeChanges_AreDetectedForEveryAttributeType()
         {
-            using (var session = Imported())
+            using (var session = AddInSession.Imported())
             {
                 var sheet = session.Sheet("Wall");
                 AddInSession.Cell(sheet, "Name", AddInSession.Wall2).Value = "Inner wall";
@@ -58,7 +48,7 @@ namespace BimPlusExcelIntegration.Tests
         [Fact]
         public void TypeChanges_WithoutChangesSayThereAreNone()
         {
-            using (var session = Imported())
+            using (var session = AddInSession.Imported())
             using (var dialogs = Dialogs.Answer(Dialogs.Ok))
             {
                 session.Click("SaveCurrentButton");
@@ -69,7 +59,7 @@ namespace BimPlusExcelIntegration.Tests
         [Fact]
         public void IssueChanges_AreSentWhereTheRightsAllowIt()
         {
-            using (var session = Imported(issues: true))
+            using (var session = AddInSession.Imported(issues: true))
             {
                 var sheet = session.Sheet("Issue");
                 AddInSession.Cell(sheet, "Status", AddInSession.Issue1).Value = "Closed";
@@ -92,7 +82,7 @@ namespace BimPlusExcelIntegration.Tests
         [Fact]
         public void IssueChanges_NameOnlyProjectMembersAsResponsible()
         {
-            using (var session = Imported(issues: true))
+            using (var session = AddInSession.Imported(issues: true))
             {
                 AddInSession.Cell(session.Sheet("Issue"), "Responsible", AddInSession.Issue1).Value = "nobody@example.test";
 
@@ -109,7 +99,7 @@ namespace BimPlusExcelIntegration.Tests
         [Fact]
         public void SavedSheets_AreRecordedInTheVeryHiddenInternalDataSheet()
         {
-            using (var session = Imported(issues: true))
+            using (var session = AddInSession.Imported(issues: true))
             {
                 Assert.False(session.Application.RaiseWorkbookBeforeSave(false));
 
@@ -125,7 +115,7 @@ namespace BimPlusExcelIntegration.Tests
         [Fact]
         public void ColumnGroupFilter_HidesAndShowsTheGroupsColumns()
         {
-            using (var session = Imported())
+            using (var session = AddInSession.Imported())
             {
                 var sheet = session.Sheet("Wall");
                 var filter = (CheckedComboBox)session.Loader.Factory.GetVstoObject(sheet).Controls["pSets"];

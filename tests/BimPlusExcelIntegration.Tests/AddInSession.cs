@@ -101,6 +101,17 @@ namespace BimPlusExcelIntegration.Tests
             Integration.CurrentProject = Integration.ApiCore.Projects.GetShortProject(ProjectId);
         }
 
+        /// <summary>A session logged in, its project chosen, the walls (and the issues) imported.</summary>
+        public static AddInSession Imported(bool issues = false)
+        {
+            var session = new AddInSession();
+            session.LogIn();
+            session.SelectProject();
+            session.ImportWalls();
+            if (issues) session.Click("ImportIssuesButton");
+            return session;
+        }
+
         public Excel.Worksheet ImportWalls()
         {
             var model = Integration.ApiCore.Divisions.GetProjectDivisions(ProjectId).Single();
