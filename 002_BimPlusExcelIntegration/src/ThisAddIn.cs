@@ -382,7 +382,6 @@ namespace BimPlusExcelIntegration
 
             _useFreeAttributes = typeFilterDialog.UseFreeAttributes;
             ImportBuildingTypes(typeFilterDialog.SelectedDivision, typeFilterDialog.Result.Keys.ToList());
-            UpdateConnectSheetsButtonState();
         }
 
         public void OnUpdateWorkSheetsButton_Click()
