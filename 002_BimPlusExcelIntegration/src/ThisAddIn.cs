@@ -1048,7 +1048,8 @@ namespace BimPlusExcelIntegration
         private void CheckWorkBookProperties(bool showQuestions = true)
         {
             var workBook = Application.ActiveWorkbook;
-            if (workBook == null || !new ExcelExporter(Application, _userCanEdit).IsBimPlusWorkbook())
+            var excelExporter = new ExcelExporter(Application, _userCanEdit);
+            if (workBook == null || !excelExporter.IsBimPlusWorkbook())
             {
                 UpdateConnectSheetsButtonState();
                 return;
@@ -1092,11 +1093,12 @@ namespace BimPlusExcelIntegration
                 var attributeRecords = SavedSheetsConnector.GetConnectorProperties(saved.Value, SavedSheetsConnector.AttributeName);
                 var isIssueSheet = saved.Key == typeof(DtoIssue).ToString();
                 var type = isIssueSheet ? typeof(DtoIssue) : DbObjectList.GetType(GetShortTypeName(saved.Key));
-                var model = Models.FirstOrDefault(m => m.Name == new ExcelExporter(Application, _userCanEdit).GetWorksheetProperty(oldSheet, "Model") as string);
+                var model = Models.FirstOrDefault(m => m.Name == excelExporter.GetWorksheetProperty(oldSheet, "Model") as string);
                 if (type == null || (!isIssueSheet && model == null))
                     continue;
 
-                var issueExporter = new IssueExporter(Application, _currentProject.Id, _integrationBase, _userName, _userCanEdit);
+                // Only an issue sheet needs the issue exporter, which loads the project's members.
+                var issueExporter = isIssueSheet ? new IssueExporter(Application, _currentProject.Id, _integrationBase, _userName, _userCanEdit) : null;
                 var oldData = isIssueSheet ? issueExporter.AnalyzeStoredSheet(oldSheet, attributeRecords) : BuildingTypeExporter.AnalyzeStoredSheet(oldSheet, attributeRecords);
                 var outerCells = ExcelExporter.GetOuterCells(oldSheet, oldData.ExcelSheetValues.BimPlusArea);
 
