@@ -1,8 +1,10 @@
 // Plays Excel for the add-in, and no more: the ribbon's tab as rows of buttons, toggles and labels
 // that follow their state; the workbook's visible sheets as tabs, each a grid of the used range that
 // writes edits back to the cells, refuses edits to locked cells of protected sheets, hides hidden
-// columns and raises SheetSelectionChange; the controls the add-in puts on a sheet and its task
-// panes beside the grid; a menu that does what Excel's does for the events the add-in handles.
+// columns (also when the sheet's own controls hide them) and raises SheetSelectionChange; the
+// controls the add-in puts on a sheet and its task panes beside the grid; a menu that does what
+// Excel's does for the events the add-in handles. As Excel, it shows an exception that leaves the
+// add-in and goes on.
 // Start: mono ExcelHost.exe [workbook file]
 using System;
 using System.Collections.Generic;
@@ -42,7 +44,11 @@ namespace ExcelHost
                 if (!_refreshing && _tabs.SelectedTab?.Tag is Excel.Worksheet sheet) ((Excel._Worksheet)sheet).Select();
                 RefreshSide();
             };
-            _timer.Tick += (sender, e) => RefreshRibbon();
+            _timer.Tick += (sender, e) =>
+            {
+                RefreshRibbon();
+                RefreshColumns();
+            };
             _timer.Start();
             RefreshSheets();
         }
@@ -110,16 +116,36 @@ namespace ExcelHost
         /// <summary>Runs an action of the add-in, then shows what it changed.</summary>
         private void Run(Action action)
         {
+            Guard(action);
+            RefreshRibbon();
+            RefreshSheets();
+        }
+
+        /// <summary>As Excel does with an add-in's callback: an exception ends the command, is shown, and the host goes on.</summary>
+        private void Guard(Action action)
+        {
             try
             {
                 action();
             }
-            finally
+            catch (Exception exception)
             {
-                RefreshRibbon();
-                RefreshSheets();
+                MessageBox.Show(this, exception.Message, "Add-in error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
+
+        /// <summary>The shown grid follows the columns that the sheet's own controls hide or show.</summary>
+        private void RefreshColumns()
+        {
+            if (!(_tabs.SelectedTab?.Tag is Excel.Worksheet sheet) || !(_tabs.SelectedTab.Controls[0] is DataGridView grid)) return;
+            foreach (DataGridViewColumn column in grid.Columns)
+            {
+                var visible = !IsHidden(sheet, column.Index + 1);
+                if (column.Visible != visible) column.Visible = visible;
+            }
+        }
+
+        private static bool IsHidden(Excel.Worksheet sheet, int column) => (bool)((Excel.Range)sheet.Cells[1, column]).EntireColumn.Hidden;
 
         public void RefreshSheets()
         {
@@ -161,7 +187,7 @@ namespace ExcelHost
             for (var c = 1; c <= columns; c++)
             {
                 grid.Columns[c - 1].HeaderText = ColumnName(c);
-                grid.Columns[c - 1].Visible = !(bool)((Excel.Range)sheet.Cells[1, c]).EntireColumn.Hidden;
+                grid.Columns[c - 1].Visible = !IsHidden(sheet, c);
                 grid.Columns[c - 1].SortMode = DataGridViewColumnSortMode.NotSortable;
             }
             for (var r = 1; r <= rows; r++)
@@ -192,7 +218,7 @@ namespace ExcelHost
                 if (_refreshing || selected.Count == 0) return;
                 var target = sheet.Range[sheet.Cells[selected.Min(c => c.RowIndex) + 1, selected.Min(c => c.ColumnIndex) + 1],
                     sheet.Cells[selected.Max(c => c.RowIndex) + 1, selected.Max(c => c.ColumnIndex) + 1]];
-                Application.RaiseSheetSelectionChange(sheet, target);
+                Guard(() => Application.RaiseSheetSelectionChange(sheet, target));
             };
             return grid;
         }
@@ -245,7 +271,9 @@ namespace ExcelHost
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            e.Cancel = !_loader.Close();
+            var cancel = false;
+            Guard(() => cancel = !_loader.Close());
+            e.Cancel = cancel;
             base.OnFormClosing(e);
         }
 
