@@ -251,7 +251,8 @@ namespace BimPlus.Sdk.Api
             var editable = new HashSet<string>((stored.Rights?.Properties ?? new List<DtoIssueProperty>()).Select(p => p.Name), StringComparer.OrdinalIgnoreCase);
             var oldValues = Newtonsoft.Json.Linq.JObject.FromObject(stored);
             var newValues = Newtonsoft.Json.Linq.JObject.FromObject(issue);
-            var changed = newValues.Properties().Where(p => !Newtonsoft.Json.Linq.JToken.DeepEquals(p.Value, oldValues[p.Name])).Select(p => p.Name).ToList();
+            // The server stamps ModifiedAt itself: a client's value for it is no change of the user's.
+            var changed = newValues.Properties().Where(p => p.Name != nameof(DtoIssue.ModifiedAt) && !Newtonsoft.Json.Linq.JToken.DeepEquals(p.Value, oldValues[p.Name])).Select(p => p.Name).ToList();
             if (!_api.CanEdit(stored.ProjectId) || changed.Any(name => !editable.Contains(name)))
                 return HttpStatusCode.Forbidden;
             var index = _api.Data.Issues.IndexOf(stored);

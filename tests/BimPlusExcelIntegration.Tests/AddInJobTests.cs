@@ -228,6 +228,15 @@ namespace BimPlusExcelIntegration.Tests
 
                 Assert.Equal("Outer wall", (string)WallAttribute(session, AddInSession.Wall1, "Name"));
                 Assert.Equal("Closed", (string)IssueProperty(session, AddInSession.Issue1, "Status"));
+
+                // A second save of the same issue: the server stamped ModifiedAt, the sheet did not.
+                AddInSession.Cell(session.Sheet("Issue"), "Description", AddInSession.Issue1).Value = "Raised by 10 cm";
+                using (var dialogs = Dialogs.Answer(Dialogs.Ok))
+                {
+                    session.Click("SaveAllButton");
+                    Assert.Empty(dialogs.Shown);
+                }
+                Assert.Equal("Raised by 10 cm", (string)IssueProperty(session, AddInSession.Issue1, "Description"));
             }
         }
 
