@@ -997,22 +997,24 @@ namespace BimPlusExcelIntegration
             foreach (var type in types)
             {
                 Application.StatusBar = GetReadingObjectsCaption(type);
-                var buildingStructure = new BuildingStructure(_integrationBase, model, type, _useFreeAttributes);
-                if (buildingStructure.ObjectList == null)
-                {
-                    ShowNoDataMessage(type);
-                    continue;
-                }
-
-                var items = buildingStructure.ObjectList;
-                var freeAttributes = GetObjectData(type, _useFreeAttributes, ref items);
-                // The attributes follow the id column and the building structure's levels.
-                lastSheet = ImportBuildingType(items, type, buildingStructure.BuildingStructureList, freeAttributes, buildingStructure, 1, buildingStructure.Depth + 1) ?? lastSheet;
+                lastSheet = ReadAndImportBuildingType(model, type) ?? lastSheet;
             }
             Application.StatusBar = "";
 
             // restore old sheets (focus, grid, ...)
             RestoreOldSheets(oldSheets, lastSheet);
+        }
+
+        /// <summary>
+        /// Reads the objects of a type in the model's building structure and writes their sheet.
+        /// </summary>
+        private Worksheet ReadAndImportBuildingType(DtoDivision model, Type type)
+        {
+            var buildingStructure = new BuildingStructure(_integrationBase, model, type, _useFreeAttributes);
+            var items = buildingStructure.ObjectList;
+            var freeAttributes = GetObjectData(type, _useFreeAttributes, ref items);
+            // The attributes follow the id column and the building structure's levels.
+            return ImportBuildingType(items, type, buildingStructure.BuildingStructureList, freeAttributes, buildingStructure, 1, buildingStructure.Depth + 1);
         }
 
         /// <summary>
@@ -1116,10 +1118,7 @@ namespace BimPlusExcelIntegration
                 else
                 {
                     _layerTypeObjectsDictionary = GetLayerTypeObjectsDictionary(model);
-                    var buildingStructure = new BuildingStructure(_integrationBase, model, type, _useFreeAttributes);
-                    var items = buildingStructure.ObjectList;
-                    var freeAttributes = GetObjectData(type, _useFreeAttributes, ref items);
-                    newSheet = ImportBuildingType(items, type, buildingStructure.BuildingStructureList, freeAttributes, buildingStructure, 1, buildingStructure.Depth + 1);
+                    newSheet = ReadAndImportBuildingType(model, type);
                 }
                 if (newSheet == null)
                     continue;
