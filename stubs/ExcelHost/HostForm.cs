@@ -249,8 +249,9 @@ namespace ExcelHost
         /// <summary>As Excel: BeforeSave (a handler may cancel), then the file; a new workbook asks for its name.</summary>
         private void Save(bool saveAs)
         {
-            var fileName = saveAs || !Path.IsPathRooted(Workbook.FullName) ? Application.GetSaveAsFilename(Workbook.FullName) as string : null;
-            if ((saveAs || !Path.IsPathRooted(Workbook.FullName)) && fileName == null) return;
+            var askName = saveAs || !Path.IsPathRooted(Workbook.FullName);
+            var fileName = askName ? Application.GetSaveAsFilename(Workbook.FullName) as string : null;
+            if (askName && fileName == null) return;
             Run(() =>
             {
                 if (Application.RaiseWorkbookBeforeSave(saveAs)) return;

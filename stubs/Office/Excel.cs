@@ -175,10 +175,16 @@ namespace Microsoft.Office.Interop.Excel
             return sheet;
         }
 
+        /// <summary>As Excel: a sheet may be hidden or deleted only while another one stays visible.</summary>
+        internal void RequireAnotherVisibleSheet(Worksheet sheet)
+        {
+            if (!_sheets.Any(s => s != sheet && s.Visible == XlSheetVisibility.xlSheetVisible))
+                throw new InvalidOperationException("A workbook must contain at least one visible worksheet.");
+        }
+
         internal void Remove(Worksheet sheet)
         {
-            if (_sheets.Count(s => s.Visible == XlSheetVisibility.xlSheetVisible && s != sheet) == 0)
-                throw new InvalidOperationException("A workbook must contain at least one visible worksheet.");
+            RequireAnotherVisibleSheet(sheet);
             var index = _sheets.IndexOf(sheet);
             _sheets.Remove(sheet);
             if (_active == sheet)
@@ -310,8 +316,7 @@ namespace Microsoft.Office.Interop.Excel
             get => _visible;
             set
             {
-                if (value != XlSheetVisibility.xlSheetVisible && _workbook.SheetList.Count(s => s != this && s.Visible == XlSheetVisibility.xlSheetVisible) == 0)
-                    throw new InvalidOperationException("A workbook must contain at least one visible worksheet.");
+                if (value != XlSheetVisibility.xlSheetVisible) _workbook.RequireAnotherVisibleSheet(this);
                 _visible = value;
                 _workbook.Saved = false;
             }
@@ -465,7 +470,8 @@ namespace Microsoft.Office.Interop.Excel
         internal Worksheet Worksheet => _sheet;
         private bool IsSingle => Row == LastRow && Column == LastColumn;
         private int Width => LastColumn - Column + 1;
-        public int Count => (int)Math.Min(int.MaxValue, (long)(LastRow - Row + 1) * Width);
+        private long CellCount => (long)(LastRow - Row + 1) * Width;
+        public int Count => (int)Math.Min(int.MaxValue, CellCount);
 
         public Range Cells => new Range(_sheet, Row, Column, LastRow, LastColumn);
         public Range Columns => new Range(_sheet, Row, Column, LastRow, LastColumn, RangeKind.Columns);
@@ -512,10 +518,13 @@ namespace Microsoft.Office.Interop.Excel
             }
             else
             {
-                foreach (var entry in _sheet.CellMap.Where(e => e.Key.Row >= Row && e.Key.Row <= LastRow && e.Key.Column >= Column && e.Key.Column <= LastColumn).ToList())
+                foreach (var entry in _sheet.CellMap.Where(e => Holds(e.Key)).ToList())
                     yield return entry.Value;
             }
         }
+
+        private bool Holds((int Row, int Column) position) =>
+            position.Row >= Row && position.Row <= LastRow && position.Column >= Column && position.Column <= LastColumn;
 
         private Cell First => _sheet.GetCell(Row, Column, false);
 
@@ -523,7 +532,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             // Whole rows or columns only touch the cells that exist; a single cell or block is filled.
             // Formatting the whole sheet also formats the cells made later.
-            foreach (var cell in Existing((long)(LastRow - Row + 1) * Width <= 100000))
+            foreach (var cell in Existing(CellCount <= 100000))
                 change(cell);
             if (Row == 1 && Column == 1 && LastRow == Worksheet.MaxRow && LastColumn == Worksheet.MaxColumn)
                 change(_sheet.DefaultCell);
@@ -630,7 +639,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public object Clear()
         {
-            foreach (var key in _sheet.CellMap.Keys.Where(k => k.Row >= Row && k.Row <= LastRow && k.Column >= Column && k.Column <= LastColumn).ToList())
+            foreach (var key in _sheet.CellMap.Keys.Where(Holds).ToList())
                 _sheet.CellMap.Remove(key);
             _sheet.Changed();
             return true;
@@ -655,7 +664,7 @@ namespace Microsoft.Office.Interop.Excel
                 default:
                     var lastRow = LastRow;
                     var lastColumn = LastColumn;
-                    if ((long)(LastRow - Row + 1) * Width > 100000)
+                    if (CellCount > 100000)
                     {
                         var used = _sheet.UsedRange;
                         lastRow = Math.Min(lastRow, used.LastRow);
