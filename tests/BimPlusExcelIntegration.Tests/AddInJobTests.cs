@@ -215,13 +215,9 @@ namespace BimPlusExcelIntegration.Tests
         [Fact]
         public void SaveAllWorksheets_SendsTheEditedTypesAndIssues()
         {
-            using (var session = new AddInSession())
+            using (var session = AddInSession.Imported(issues: true))
             {
-                session.LogIn();
-                session.SelectProject();
-                var walls = session.ImportWalls();
-                session.Click("ImportIssuesButton");
-                AddInSession.Cell(walls, "Name", AddInSession.Wall1).Value = "Outer wall";
+                AddInSession.Cell(session.Sheet("Wall"), "Name", AddInSession.Wall1).Value = "Outer wall";
                 AddInSession.Cell(session.Sheet("Issue"), "Status", AddInSession.Issue1).Value = "Closed";
 
                 session.Click("SaveAllButton");

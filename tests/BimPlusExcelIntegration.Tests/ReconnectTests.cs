@@ -16,11 +16,9 @@ namespace BimPlusExcelIntegration.Tests
         private static string SaveWorkbookWithWalls()
         {
             var file = Path.Combine(Path.GetTempPath(), "bimplus-" + Guid.NewGuid().ToString("N") + ".xlsx");
-            using (var session = new AddInSession())
+            using (var session = AddInSession.Imported())
             {
-                session.LogIn();
-                session.SelectProject();
-                var sheet = session.ImportWalls();
+                var sheet = session.Sheet("Wall");
                 AddInSession.Cell(sheet, 3, 11).Value = "my note";
                 AddInSession.Cell(sheet, 6, 5).Formula = "=SUM(E3:E4)";
 
