@@ -1,10 +1,10 @@
 // Plays Excel for the add-in, and no more: the ribbon's tab as rows of buttons, toggles and labels
 // that follow their state; the workbook's visible sheets as tabs, each a grid of the used range that
-// writes edits back to the cells, refuses edits to locked cells of protected sheets, hides hidden
-// columns (also when the sheet's own controls hide them) and raises SheetSelectionChange; the
-// controls the add-in puts on a sheet and its task panes beside the grid; a menu that does what
-// Excel's does for the events the add-in handles. As Excel, it shows an exception that leaves the
-// add-in and goes on.
+// writes edits back to the cells (a typed number or date as such, as Excel does), refuses edits to
+// locked cells of protected sheets, hides hidden columns (also when the sheet's own controls hide
+// them) and raises SheetSelectionChange; the controls the add-in puts on a sheet and its task panes
+// beside the grid; a menu that does what Excel's does for the events the add-in handles. As Excel, it
+// shows an exception that leaves the add-in and goes on.
 // Start: mono ExcelHost.exe [workbook file]
 using System;
 using System.Collections.Generic;
@@ -204,13 +204,23 @@ namespace ExcelHost
                 e.Cancel = sheet.ProtectContents && (bool)cell.Locked;
                 Application.EditMode = !e.Cancel;
             };
+            grid.DataError += (sender, e) =>
+            {
+                // Text that the grid can't read as the number or truth value the cell held, an emptied cell's too: Excel takes the text.
+                if (!e.Context.HasFlag(DataGridViewDataErrorContexts.Commit)) return;
+                var edited = grid[e.ColumnIndex, e.RowIndex];
+                edited.Value = edited.EditedFormattedValue;
+                BeginInvoke((Action)(() => grid.EndEdit()));
+            };
             grid.CellEndEdit += (sender, e) =>
             {
                 Application.EditMode = false;
-                var text = grid[e.ColumnIndex, e.RowIndex].Value as string;
+                // A number or a date typed into such a cell comes back parsed, as Excel keeps it; an emptied date's cell as DateTime.MinValue.
+                var value = grid[e.ColumnIndex, e.RowIndex].Value;
+                if (value is DateTime date && date == DateTime.MinValue) value = null;
                 var cell = (Excel.Range)sheet.Cells[e.RowIndex + 1, e.ColumnIndex + 1];
-                if (text != null && text.StartsWith("=")) cell.Formula = text;
-                else cell.Value = double.TryParse(text, out var number) ? (object)number : text;
+                if (value is string text && text.StartsWith("=")) cell.Formula = text;
+                else cell.Value = value is string typed && double.TryParse(typed, out var number) ? (object)number : value;
             };
             grid.SelectionChanged += (sender, e) =>
             {
