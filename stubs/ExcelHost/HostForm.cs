@@ -219,8 +219,8 @@ namespace ExcelHost
                 var value = grid[e.ColumnIndex, e.RowIndex].Value;
                 if (value is DateTime date && date == DateTime.MinValue) value = null;
                 var cell = (Excel.Range)sheet.Cells[e.RowIndex + 1, e.ColumnIndex + 1];
-                if (value is string text && text.StartsWith("=")) cell.Formula = text;
-                else cell.Value = value is string typed && double.TryParse(typed, out var number) ? (object)number : value;
+                // The cell takes a text that starts with "=" as its formula.
+                cell.Value = value is string typed && double.TryParse(typed, out var number) ? (object)number : value;
             };
             grid.SelectionChanged += (sender, e) =>
             {
