@@ -1,5 +1,5 @@
 using IdentityModel.Client;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Security.Authentication;
 using System.Threading;
@@ -14,7 +14,7 @@ internal static class DiscoveryProcessor
     /// The cache is keyed by authority URL and lives for the whole process. Failed lookups are
     /// never stored, so they are retried on the next call.
     /// </summary>
-    private static Dictionary<string, DiscoveryDocumentResponse> _discoveryResponses = new();
+    private static ConcurrentDictionary<string, DiscoveryDocumentResponse> _discoveryResponses = new();
     private static SemaphoreSlim _semaphore = new(1, 1);
     internal static Task<DiscoveryDocumentResponse> GetDiscoveryAsync(OidcSettings settings)
     {

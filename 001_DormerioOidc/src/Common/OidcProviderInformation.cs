@@ -76,8 +76,8 @@ public class OidcProviderInformation
             return null;
         }
 
-        var httpClient = new HttpClient();
-        var response = await httpClient.GetAsync(JwksUri);
+        using var httpClient = new HttpClient();
+        using var response = await httpClient.GetAsync(JwksUri);
         if (!response.IsSuccessStatusCode)
         {
             throw new AuthenticationException("Failed to retrieve JWKS from the specified URL");
@@ -86,7 +86,8 @@ public class OidcProviderInformation
         var jwksContent = await response.Content.ReadAsStringAsync();
         // The JSON is parsed and written back to text, so invalid JSON throws before the key set
         // is built.
-        var jsonElement = JsonDocument.Parse(jwksContent).RootElement;
+        using var jsonDocument = JsonDocument.Parse(jwksContent);
+        var jsonElement = jsonDocument.RootElement;
         return new JsonWebKeySet(jsonElement.ToString());
     }
 }

@@ -134,7 +134,7 @@ public sealed class TokenValidator
     {
         var introspectionEndpoints = await GetIntrospectionEndpointAsync();
 
-        var client = new HttpClient();
+        using var client = new HttpClient();
 
         var introspectionRequest = new TokenIntrospectionRequest
         {

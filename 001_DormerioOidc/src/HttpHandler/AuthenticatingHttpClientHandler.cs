@@ -90,6 +90,7 @@ public sealed class AuthenticatingHttpClientHandler : HttpClientHandler
             {
                 // The resend reuses the same request message with the header replaced by the token
                 // the other request obtained.
+                response.Dispose();
                 return await SendAuthenticatedRequestWithCheckAsync(request, cancellationToken).ConfigureAwait(false);
             }
 
@@ -99,11 +100,15 @@ public sealed class AuthenticatingHttpClientHandler : HttpClientHandler
                 // disabled, and the resend then goes out with an empty credential.
                 _accessToken = await _authenticator.RefreshTokenAsync(cancellationToken).ConfigureAwait(false);
                 _refreshTokenCount++;
-                return await SendAuthenticatedRequestWithCheckAsync(request, cancellationToken).ConfigureAwait(false);  // try again
+                var resentResponse = await SendAuthenticatedRequestWithCheckAsync(request, cancellationToken).ConfigureAwait(false);  // try again
+                response.Dispose();
+                return resentResponse;
             }
-            catch
+            catch (Exception e) when (e is not OperationCanceledException)
             {
+                // The user cannot be authenticated: the first unauthorized response is returned.
                 _accessToken = null;
+                LoggedOut?.Invoke(this, new LogoutEventArgs());
                 return response;
             }
         }
