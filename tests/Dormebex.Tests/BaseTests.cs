@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Dormebex.NBase;
@@ -79,6 +80,9 @@ namespace Dormebex.Tests
 
             Assert.True(new CElementEdge(1, 2) == new CElementEdge(1, 2));
             Assert.False(new CElementEdge(1, 2) == new CElementEdge(2, 1));
+            // Equal points and edges are one entry in a hash set.
+            Assert.Single(new HashSet<CElementPoint> { new CElementPoint(1, 2, 3), new CElementPoint(1, 2, 3) });
+            Assert.Single(new HashSet<CElementEdge> { new CElementEdge(1, 2), new CElementEdge(1, 2) });
 
             var square = PolyederModelTests.Polyeder(new double[] { 0, 0, 1, 0, 1, 1 }, new[] { 1, 2, 2, 3, 3, 1 }, new[] { 1, -2, 3 });
             Assert.Equal(new[] { 0, 2, 2, -1 }, Enumerable.Range(0, 4).Select(i => square.face[0].PointIndex(i, square)));

@@ -47,6 +47,10 @@ namespace Dormebex.Tests
             var read = DeserializeVarbinaryMax.DeserializePolyederColorDictionary(DeserializeVarbinaryMax.SerializePolyederColorDictionary(colours));
             Assert.Equal(0x00FF00, read.Single().Value);
             Assert.True(read.Single().Key == p);
+
+            // A blob that is no GZip throws instead of being read again and again.
+            var notGZip = System.Threading.Tasks.Task.Run(() => Assert.ThrowsAny<Exception>(() => DeserializeVarbinaryMax.DeserializePolyeder(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 }, BinaryCompress.GZipStream)));
+            Assert.True(notGZip.Wait(10000));
         }
 
         [Fact]
@@ -168,6 +172,7 @@ namespace Dormebex.Tests
             Assert.Equal(new[] { 1, 2, 3, 4 }, p.face[1].Edges_L);
             Assert.Equal(2, p.face.Count);
             Assert.False(Polyeder(Square, new[] { 1, 9, 9, 1, 1, 2 }, new[] { 1, 2, 3 }).CheckPolyeder(false));
+            Assert.False(Polyeder(Square, new[] { 1, 2, 2, 3, 3, 1 }, new[] { 1, 2, 4 }).CheckPolyeder(false));
             // Without faces, zero-length edges leave the edge list.
             var lines = Polyeder(Square, new[] { 1, 2, 3, 3, 3, 4 });
             lines.face = null;
@@ -193,6 +198,14 @@ namespace Dormebex.Tests
             var copy = new CBaseElementPolyeder();
             copy.CopySpecialColor(p.Radius);
             Assert.Equal(p.GetSpecialColor(), copy.GetSpecialColor());
+
+            // Diameters stored before the colour stay as they are.
+            var withDiameter = new CBaseElementPolyeder();
+            withDiameter.AddRadius(2, 5f);
+            withDiameter.SetSpecialColor(0x80FF4020);
+            withDiameter.HalfSpecialColor();
+            Assert.Equal(0x409F6F67u, withDiameter.GetSpecialColor());
+            Assert.Equal(5f, withDiameter.GetRadius(1));
         }
 
         [Fact]

@@ -297,10 +297,10 @@ namespace Dormebex.NUtilLibrary
 			//modification start for Lighten function
             if (IsSpecialColorDefined())
             {
-                Radius.SetObject(0, Lerp(Radius.GetSpecialObject(-1)));
-                Radius.SetObject(1, Lerp(Radius.GetSpecialObject(-2)));
-                Radius.SetObject(2, Lerp(Radius.GetSpecialObject(-3)));
-                Radius.SetObject(3, Radius.GetSpecialObject(-4)/2.0f);
+                Radius.AddCountObject(-1, Lerp(Radius.GetSpecialObject(-1)));
+                Radius.AddCountObject(-2, Lerp(Radius.GetSpecialObject(-2)));
+                Radius.AddCountObject(-3, Lerp(Radius.GetSpecialObject(-3)));
+                Radius.AddCountObject(-4, Radius.GetSpecialObject(-4)/2.0f);
             }
 
 			//modification end for Lighten function
@@ -459,7 +459,8 @@ namespace Dormebex.NUtilLibrary
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			// Built from the counts that == compares, so equal polyeders hash alike.
+			return point.Count * 397 ^ edge.Count * 31 ^ face.Count;
 		}
 
 		public virtual void SetMinMaxBox(bool withReset)
@@ -519,7 +520,7 @@ namespace Dormebex.NUtilLibrary
 
 		public override bool Equals(object obj)
 		{
-			return (this == (CBaseElementPolyeder) obj);
+			return (this == (obj as CBaseElementPolyeder));
 		}
 
 
@@ -785,7 +786,8 @@ namespace Dormebex.NUtilLibrary
 						// Zero-length edges are removed from the face only; the edge itself stays
 						// in the list.
 						var li = Math.Abs(el.Edges_L[j]) - 1;
-						if (li < 0 || li >= edge.Count) continue;
+						if (li >= edge.Count) return false;
+						if (li < 0) continue;
 						var polyEdge = edge[li];
 
 						//Kantenlänge Null eleminieren
@@ -824,7 +826,8 @@ namespace Dormebex.NUtilLibrary
 
 						face[i].Edges_L.RemoveAt(k + 1);
 						face[i].Edges_L.RemoveAt(k);
-						k--;
+						// The edges now meeting at k - 1 and k are checked next.
+						if (k >= face[i].Edges_L.Count) k--;
 					}
 				}
 			}

@@ -33,7 +33,7 @@ namespace Dormebex.NUtilLibrary
 
 		public	override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return this.begin * 397 ^ this.end;
 		}
 
 		/// <summary>

@@ -85,7 +85,7 @@ namespace Dormebex.NUtilLibrary
 		
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this.X.GetHashCode() ^ this.Y.GetHashCode() * 397 ^ this.Z.GetHashCode() * 31;
         }
 
 		public bool EqualVector(CElementPoint vector)

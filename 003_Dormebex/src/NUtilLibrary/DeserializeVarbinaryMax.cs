@@ -58,6 +58,7 @@ namespace Dormebex.NUtilLibrary {
                 }
                 catch( Exception ex ) {
                     string message = ex.Message;
+                    throw;
                 }
             }
             ;
@@ -102,7 +103,11 @@ namespace Dormebex.NUtilLibrary {
                             using( MemoryStream memStream = new MemoryStream( picture ) ) {
                                 using( GZipStream zipStream = new GZipStream( memStream , CompressionMode.Decompress , true ) ) {
                                     tempArray = new byte[i_originalSize];
-                                    int read = zipStream.Read( tempArray , 0 , i_originalSize );
+                                    int read = 0;
+                                    int count;
+                                    while( read < i_originalSize && ( count = zipStream.Read( tempArray , read , i_originalSize - read ) ) > 0 ) {
+                                        read += count;
+                                    }
                                 }
 
                             }

@@ -218,8 +218,9 @@ namespace Dormebex.NUtilLibrary
                         //...und deshalb im Rückgabeobjekt entfernt werden muss.
                         if (i_faceEdge + 1 < face.Count)
                         {
-                            // Marks an input face that still had edges after its closing edge.
-                            letFalle.Add(i_face);
+                            // Marks the output face of an input face that still had edges after its
+                            // closing edge.
+                            letFalle.Add(pOut.face.Count - 1);
                         }
 
 
