@@ -131,7 +131,7 @@ namespace BimPlusExcelIntegration
 
         private void linkButton_Click(object sender, Microsoft.Office.Tools.Ribbon.RibbonControlEventArgs e)
         {
-            var myProcess = new System.Diagnostics.Process();
+            using var myProcess = new System.Diagnostics.Process();
             myProcess.StartInfo.FileName = Globals.ThisAddIn.GetPortalAddress();
             // Shell execute is needed so the portal address is opened by its registered handler
             // rather than started as an executable.

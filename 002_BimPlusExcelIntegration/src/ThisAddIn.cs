@@ -175,6 +175,7 @@ namespace BimPlusExcelIntegration
                         fileStream.Close();
                         AutoUpdate.StartProcessAsynchron(webViewSetupPath);
                     }
+                    fileStream.Dispose();
                 }
             }
         }
@@ -303,7 +304,14 @@ namespace BimPlusExcelIntegration
 
                     if (success)
                     {
-                        // event handling
+                        // event handling, subscribed once however often the user logs in
+                        _integrationBase.TeamChanged -= EventHandlerCore_TeamChanged;
+                        _integrationBase.ProjectChanged -= EventHandlerCoreOnProjectChanged;
+                        _integrationBase.ApplicationException -= _integrationBase_ApplicationException;
+                        Application.SheetSelectionChange -= Application_SheetSelectionChange;
+                        Application.SheetBeforeDelete -= Application_SheetBeforeDelete;
+                        Application.WorkbookBeforeSave -= Application_WorkbookBeforeSave;
+                        Application.WorkbookBeforeClose -= Application_WorkbookBeforeClose;
                         _integrationBase.TeamChanged += EventHandlerCore_TeamChanged;
                         _integrationBase.ProjectChanged += EventHandlerCoreOnProjectChanged;
                         _integrationBase.ApplicationException += _integrationBase_ApplicationException;
@@ -560,7 +568,7 @@ namespace BimPlusExcelIntegration
                                 ShowNoChangesMessage();
                             else
                             {
-                                if (_deletedOrChangedTypeColumns.FirstOrDefault() == null)
+                                if (!_deletedOrChangedTypeColumns.Contains(worksheetType))
                                 {
                                     _deletedOrChangedTypeColumns.Add(worksheetType);
                                 }
@@ -858,7 +866,7 @@ namespace BimPlusExcelIntegration
                                 var changedItems = buildingTypeExporter.GetChangedItems(properties, sheet);
                                 if (StoreChangedTypeItems(null, worksheetType, changedItems, false))
                                 {
-                                    if (_deletedOrChangedTypeColumns.FirstOrDefault() == null)
+                                    if (!_deletedOrChangedTypeColumns.Contains(worksheetType))
                                     {
                                         _deletedOrChangedTypeColumns.Add(worksheetType);
                                     }
@@ -1602,7 +1610,7 @@ namespace BimPlusExcelIntegration
             foreach (var item in workBook.Sheets)
             {
                 var worksheet = item as Worksheet;
-                if (!string.IsNullOrEmpty(worksheet.Name))
+                if (!string.IsNullOrEmpty(worksheet?.Name))
                 {
                     sheetNames.Add(worksheet.Name);
                 }
@@ -1829,7 +1837,7 @@ namespace BimPlusExcelIntegration
                 {
                     _layerTypeObjectsDictionary.Add(layer, new Dictionary<Type, List<DtObject>>());
                 }
-                if (!_layerTypeObjectsDictionary[layer].ContainsKey(objType))
+                if (!_layerTypeObjectsDictionary[layer].ContainsKey(type))
                 {
                     _layerTypeObjectsDictionary[layer].Add(type, new List<DtObject>());
                 }
@@ -2064,7 +2072,7 @@ namespace BimPlusExcelIntegration
                                 itemsFound = true;
                                 if (addDeletedOrChangedTypeColumns)
                                 {
-                                    if (_deletedOrChangedTypeColumns.FirstOrDefault() == null)
+                                    if (!_deletedOrChangedTypeColumns.Contains(type))
                                     {
                                         _deletedOrChangedTypeColumns.Add(type);
                                     }
@@ -2297,7 +2305,7 @@ namespace BimPlusExcelIntegration
         #region helper
         internal bool ExistWorksheets()
         {
-            var sheets = Application.ActiveWorkbook.Sheets.OfType<object>().Select(item => item as Worksheet);
+            var sheets = Application.ActiveWorkbook.Sheets.OfType<Worksheet>();
             foreach (var sheet in sheets)
             {
                 foreach (var customProperty in sheet.CustomProperties)
@@ -2327,7 +2335,7 @@ namespace BimPlusExcelIntegration
 
         internal Worksheet GetSheet(Type type)
         {
-            var sheets = Application.ActiveWorkbook.Sheets.OfType<object>().Select(item => item as Worksheet);
+            var sheets = Application.ActiveWorkbook.Sheets.OfType<Worksheet>();
             foreach (var sheet in sheets)
             {
                 foreach (var customProperty in sheet.CustomProperties)

@@ -111,10 +111,9 @@ namespace BimPlusExcelIntegration
 
                     if (_layer.Count > 0)
                     {
-                        // Picks Memo as the initial layer. If Memo is not among the layers,
-                        // FirstOrDefault returns the default DbLayer value, not the first entry in
-                        // the list.
-                        SelectedDbLayer = _layer.FirstOrDefault(l => l == DbLayer.Memo);
+                        // Picks Memo as the initial layer, or the first layer when Memo is not
+                        // among them.
+                        SelectedDbLayer = _layer.Contains(DbLayer.Memo) ? DbLayer.Memo : _layer[0];
                     }
                 }
             }

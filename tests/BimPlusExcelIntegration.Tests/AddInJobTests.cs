@@ -77,6 +77,15 @@ namespace BimPlusExcelIntegration.Tests
                 Assert.False((bool)AddInSession.Cell(sheet, "Status", AddInSession.Issue1).Locked);
                 Assert.True((bool)AddInSession.Cell(sheet, "Status", AddInSession.Issue2).Locked);
                 Assert.True(session.Ribbon("SaveCurrentButton").Enabled);
+
+                // Imported again: the sheet's edits are offered for sending, then the old sheet goes.
+                AddInSession.Cell(sheet, "Status", AddInSession.Issue1).Value = "Closed";
+                using (Dialogs.Answer(Dialogs.Yes))
+                {
+                    session.Click("ImportIssuesButton");
+                }
+                Assert.Equal("Closed", (string)IssueProperty(session, AddInSession.Issue1, "Status"));
+                Assert.Single(session.Workbook.Sheets.Cast<Excel.Worksheet>(), s => s.Name.StartsWith("Issue"));
             }
         }
     
@@ -188,13 +197,22 @@ namespace BimPlusExcelIntegration.Tests
 
                 var sheet = session.ImportWalls();
 
-                Assert.Equal("Storey 1", AddInSession.Cell(sheet, "Level  2", AddInSession.Wall1).Value);
+                Assert.Equal("Storey 1", AddInSession.Cell(sheet, "Level 2", AddInSession.Wall1).Value);
                 Assert.Equal(3.0, AddInSession.Cell(sheet, "Height", AddInSession.Wall1).Value);
                 Assert.False((bool)AddInSession.Cell(sheet, "Height", AddInSession.Wall1).Locked);
                 Assert.True((bool)AddInSession.Cell(sheet, "GlobalId", AddInSession.Wall1).Locked);
                 Assert.True(sheet.ProtectContents);
                 Assert.IsType<CheckedComboBox>(session.Loader.Factory.GetVstoObject(sheet).Controls["pSets"]);
                 Assert.Contains(((Microsoft.Office.Core.DocumentProperties)session.Workbook.CustomDocumentProperties).Cast<Microsoft.Office.Core.DocumentProperty>(), p => p.Name == "bimPlusExcelAddIn");
+
+                // A sheet of the user's own keeps the type's name; the imported sheet is numbered.
+                sheet.Name = "Walls";
+                var own = (Excel.Worksheet)session.Workbook.Sheets.Add();
+                own.Name = "Wall";
+                AddInSession.Cell(own, 1, 1).Value = "mine";
+                session.ImportWalls();
+                Assert.Equal("Wall1", ((Excel.Worksheet)session.Call("GetSheet", typeof(BimPlus.Sdk.Data.IfcData.Wall))).Name);
+                Assert.Equal("mine", AddInSession.Cell(own, 1, 1).Value);
             }
         }
 

@@ -23,9 +23,15 @@ namespace BimPlusExcelIntegration.Tests
         [Fact]
         public void TypeChanges_AreDetectedForEveryAttributeType()
         {
-            using (var session = AddInSession.Imported())
+            // A trade attribute without a drop-down list, beside the others.
+            using (var session = AddInSession.Imported(changeData: data =>
+            {
+                foreach (var group in data["Objects"].Select(o => (JObject)o["AttributeGroups"]["Element"]))
+                    group["Trade"] = new JObject { ["Id"] = "8a5b0000-0000-4000-8000-0000000000ff", ["Name"] = "Trade", ["Group"] = "Element", ["Type"] = "string", ["Value"] = "Masonry", ["IsChangeable"] = true };
+            }))
             {
                 var sheet = session.Sheet("Wall");
+                AddInSession.Cell(sheet, "Trade", AddInSession.Wall2).Value = "Concrete";
                 AddInSession.Cell(sheet, "Name", AddInSession.Wall2).Value = "Inner wall";
                 AddInSession.Cell(sheet, "Height", AddInSession.Wall2).Value = 2.5;
                 AddInSession.Cell(sheet, "LoadBearing", AddInSession.Wall2).Value = "TRUE";
@@ -40,6 +46,7 @@ namespace BimPlusExcelIntegration.Tests
                 Assert.True((bool)wall["LoadBearing"]["Value"]);
                 Assert.Equal("F90", (string)wall["FireRating"]["Value"]);
                 Assert.Equal(new DateTime(2026, 3, 1), ((DateTime)wall["Installed"]["Value"]).Date);
+                Assert.Equal("Concrete", (string)wall["Trade"]["Value"]);
                 // Unchanged objects are not sent.
                 Assert.Equal(3.0, (double)Wall(session, AddInSession.Wall1)["Height"]["Value"]);
             }
@@ -109,6 +116,13 @@ namespace BimPlusExcelIntegration.Tests
                 var connector = new SavedSheetsConnector(session.Application, null, session.Field<Dictionary<Type, ExcelExporter>>("_typeExcelExporterDictionary"), AddInSession.ProjectId);
                 var saved = (IDictionary)typeof(SavedSheetsConnector).GetMethod("GetSavedProperties", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(connector, new object[] { session.Workbook });
                 Assert.Equal(new[] { "BimPlus.Sdk.Data.IfcData.Wall", "BimPlus.Sdk.Data.TenantDto.DtoIssue" }, saved.Keys.Cast<string>().OrderBy(k => k.Length));
+            }
+
+            // Objects without attributes: the sheet is recorded without any attribute group.
+            using (var session = AddInSession.Imported(changeData: data => { foreach (var o in data["Objects"]) o["AttributeGroups"] = new JObject(); }))
+            {
+                Assert.False(session.Application.RaiseWorkbookBeforeSave(false));
+                Assert.Equal(AddInSession.ProjectId.ToString(), AddInSession.Cell(session.Sheet("InternalData"), 1, 1).Value);
             }
         }
 

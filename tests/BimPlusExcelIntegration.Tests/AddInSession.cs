@@ -102,9 +102,9 @@ namespace BimPlusExcelIntegration.Tests
         }
 
         /// <summary>A session logged in, its project chosen, the walls (and the issues) imported.</summary>
-        public static AddInSession Imported(bool issues = false)
+        public static AddInSession Imported(bool issues = false, Action<JObject> changeData = null)
         {
-            var session = new AddInSession();
+            var session = new AddInSession(changeData);
             session.LogIn();
             session.SelectProject();
             session.ImportWalls();

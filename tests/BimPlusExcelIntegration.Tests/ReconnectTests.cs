@@ -13,10 +13,10 @@ namespace BimPlusExcelIntegration.Tests
         /// Imports the walls, puts a note beside the data and a formula under it, and saves the
         /// workbook as Excel does (BeforeSave, then the file).
         /// </summary>
-        private static string SaveWorkbookWithWalls()
+        private static string SaveWorkbookWithWalls(bool issues = false)
         {
             var file = Path.Combine(Path.GetTempPath(), "bimplus-" + Guid.NewGuid().ToString("N") + ".xlsx");
-            using (var session = AddInSession.Imported())
+            using (var session = AddInSession.Imported(issues))
             {
                 var sheet = session.Sheet("Wall");
                 AddInSession.Cell(sheet, 3, 11).Value = "my note";
@@ -54,6 +54,29 @@ namespace BimPlusExcelIntegration.Tests
                 Assert.Equal(3.0, AddInSession.Cell(sheet, "Height", AddInSession.Wall1).Value);
                 Assert.Equal("my note", AddInSession.Cell(sheet, 3, 11).Value);
                 Assert.Equal("=SUM(E3:E4)", AddInSession.Cell(sheet, 6, 5).Formula);
+            }
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void ConnectWorksheets_ReadsAWorkbookSavedAgainUnconnected()
+        {
+            var file = SaveWorkbookWithWalls(issues: true);
+            using (var session = new AddInSession(workbookFile: file))
+            {
+                session.LogIn();
+                using (Dialogs.Answer(Dialogs.No))
+                {
+                    session.SelectProject();
+                }
+                Assert.False(session.Application.RaiseWorkbookBeforeSave(false));
+
+                using (Dialogs.Answer(Dialogs.Yes))
+                {
+                    session.Click("ConnectSheetsButton");
+                }
+
+                Assert.NotNull(session.Sheet("Issue_old"));
             }
             File.Delete(file);
         }

@@ -114,9 +114,8 @@ namespace BimPlusExcelIntegration.Classes
             var str3 = "Level ";
             for (var j = 0; j < Depth; j++)
             {
-                // The prefix already ends in a space, so Depth 2 gives "Level  1" and "Level  2"
-                // with two spaces.
-                var item = string.Format("{0} {1}", str3, j + 1);
+                // The prefix already ends in a space, so Depth 2 gives "Level 1" and "Level 2".
+                var item = string.Format("{0}{1}", str3, j + 1);
                 list3.Add(item);
             }
 

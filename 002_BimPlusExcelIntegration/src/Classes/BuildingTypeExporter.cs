@@ -1583,7 +1583,7 @@ namespace BimPlusExcelIntegration.Classes
 																}
 
 																// Trade Fix das wird leer uns sollte nicht als änderung gewertet werden
-																if (foundAttributeValue != null && foundAttributeValue.AttributeName != null && foundAttributeValue.AttributeName.ToLower() == "trade" && foundAttributeValue.DropDownDictionary.Count >= 80)
+																if (foundAttributeValue != null && foundAttributeValue.AttributeName != null && foundAttributeValue.AttributeName.ToLower() == "trade" && foundAttributeValue.DropDownDictionary?.Count >= 80)
 																{
 																	if (string.IsNullOrEmpty(newValue as string) && oldDefValue is long && (long)oldDefValue == 0)
 																	{

@@ -357,9 +357,8 @@ namespace BimPlusExcelIntegration.Classes
         }
 
         /// <summary>
-        /// A sheet counts as taken only when both its name (case-insensitive) and its Model
-        /// property match. The Model and Type properties are only written when the plain name is
-        /// free.
+        /// A sheet counts as taken when its name (case-insensitive) matches, whatever its Model
+        /// property. The Model and Type properties are written under the name the sheet gets.
         /// </summary>
         public void SetWorkSheetName(Excel.Workbook workBook, Excel.Worksheet workSheet, string name, string model, Type tp)
         {
@@ -388,6 +387,8 @@ namespace BimPlusExcelIntegration.Classes
                 while (existingSheet != null && !(IsEmptyWorksheet(existingSheet) && existingSheet == workSheet));
                 workSheet.Name = newName;
             }
+            SetWorksheetProperty(workSheet, "Model", model);
+            SetWorksheetProperty(workSheet, "Type", tp.Name);
 
         }
         /// <summary>
@@ -458,13 +459,10 @@ namespace BimPlusExcelIntegration.Classes
                 Excel.Worksheet sheet = item as Excel.Worksheet;
                 if (sheet != null)
                 {
+                    // Sheet names are unique in a workbook, so a sheet of another model, or of none,
+                    // takes the name too.
                     if (!string.IsNullOrEmpty(sheet.Name) && sheet.Name.ToLowerInvariant().Equals(name))
-                    {
-                        string existingModel = GetWorksheetProperty(sheet, "Model") as string;
-                        // Sheets without a Model property never match.
-                        if (existingModel != null && existingModel.Equals(model, StringComparison.InvariantCultureIgnoreCase))
-                            return sheet;
-                    }
+                        return sheet;
                 }
             }
 
@@ -756,7 +754,7 @@ namespace BimPlusExcelIntegration.Classes
         internal static List<Excel.Worksheet> GetWorksheets(Excel.Workbook workBook)
         {
             var existingSheets = new List<Excel.Worksheet>();
-            foreach (Excel.Worksheet sheet in workBook.Sheets)
+            foreach (Excel.Worksheet sheet in workBook.Sheets.OfType<Excel.Worksheet>())
             {
                 existingSheets.Add(sheet);
             }

@@ -362,10 +362,16 @@ namespace BimPlusExcelIntegration.Classes
                                                         }
                                                         else if (propertyInfo.PropertyType.IsEnum && currentString is string)
                                                         {
-                                                            // Enum.Parse is case-sensitive and throws
-                                                            // ArgumentException for a name that is not a member;
-                                                            // nothing here catches it.
-                                                            object enumValue = Enum.Parse(propertyInfo.PropertyType, currentString as string);
+                                                            // The name is matched ignoring case. Text that is no
+                                                            // member stays as it is, and the property cannot take it.
+                                                            object enumValue = null;
+                                                            try
+                                                            {
+                                                                enumValue = Enum.Parse(propertyInfo.PropertyType, currentString as string, true);
+                                                            }
+                                                            catch (ArgumentException)
+                                                            {
+                                                            }
                                                             if (enumValue != null)
                                                             {
                                                                 currentCellValue = enumValue;
@@ -373,15 +379,17 @@ namespace BimPlusExcelIntegration.Classes
                                                         }
                                                     }
                                                 }
-                                                // A value the property cannot take is dropped and
-                                                // the property keeps its old value. The issue is
-                                                // still counted as changed.
+                                                // A text property takes the cell's text. A value
+                                                // the property cannot take is dropped, the property
+                                                // keeps its old value and this cell does not count
+                                                // the issue as changed.
                                                 try
                                                 {
-                                                    propertyInfo.SetValue(issue, currentCellValue);
+                                                    propertyInfo.SetValue(issue, propertyInfo.PropertyType == typeof(string) ? currentString : currentCellValue);
                                                 }
                                                 catch(Exception)
                                                 {
+                                                    continue;
                                                 }
                                             }
                                             if (!alreadyInList)

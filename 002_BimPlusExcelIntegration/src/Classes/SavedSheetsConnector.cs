@@ -56,7 +56,7 @@ namespace BimPlusExcelIntegration.Classes
 
             // containsSheet becomes true if any sheet has an identifier range; the whole save is
             // skipped otherwise.
-            foreach (dynamic sheet in Wb.Sheets)
+            foreach (dynamic sheet in Wb.Sheets.OfType<Worksheet>())
             {
 
                 var idRange = ExcelExporter.GetIdentityIdentifierRange(sheet.UsedRange);
@@ -97,11 +97,11 @@ namespace BimPlusExcelIntegration.Classes
                         projIdCell.Locked = true;
                         i += 1;
                         int u = 0;
-                        foreach (Worksheet sheet in Wb.Sheets)
+                        foreach (Worksheet sheet in Wb.Sheets.OfType<Worksheet>())
                         {
-                            // u counts every sheet in Wb.Sheets, including sheets without an
-                            // identifier range and InternalData itself, so the stored sheet number
-                            // is the sheet's 1-based position in the workbook, not a running count
+                            // u counts every worksheet, including sheets without an identifier
+                            // range and InternalData itself, so the stored sheet number is the
+                            // sheet's 1-based position among the worksheets, not a running count
                             // of exported sheets.
                             u++;
                             var idRange = ExcelExporter.GetIdentityIdentifierRange(sheet.UsedRange);
@@ -172,7 +172,8 @@ namespace BimPlusExcelIntegration.Classes
                                             }
 
                                             // Niedrigste Zeile in der einer der Überschriften-Range gefunden wurde
-                                            int minRow = firstAttributeGroups.Values.Min();
+                                            // (0 when no group name is found)
+                                            int minRow = firstAttributeGroups.Values.DefaultIfEmpty().Min();
 
                                             // Zeile für die Überschrift
                                             savingSheet.Cells[i, SheetNumberColumn] = u;
@@ -387,14 +388,14 @@ namespace BimPlusExcelIntegration.Classes
 
 
                     // A new group starts whenever the sheet number changes, which relies on
-                    // SaveSheetProperties writing all rows of one sheet together. Dictionary.Add
-                    // throws ArgumentException if two saved sheets share the same object type, for
-                    // example two issue sheets.
+                    // SaveSheetProperties writing all rows of one sheet together. Of two saved
+                    // sheets of the same object type, for example two issue sheets, the later one
+                    // is kept.
                     if (connectorProperty.SheetNumber != lastPropertiesNumber)
                     {
                         lastPropertiesNumber = connectorProperty.SheetNumber;
                         exportList = new List<ConnectorProperties>();
-                        allProperties.Add(connectorProperty.SheetObjecType, exportList);
+                        allProperties[connectorProperty.SheetObjecType] = exportList;
                     }
 
                     exportList.Add(connectorProperty);
