@@ -1831,7 +1831,6 @@ namespace BimPlusExcelIntegration
             foreach (var obj in objList)
             {
                 var layer = obj.GetDiscipline();
-                var objType = obj.GetType();
 
                 if (!_layerTypeObjectsDictionary.ContainsKey(layer))
                 {

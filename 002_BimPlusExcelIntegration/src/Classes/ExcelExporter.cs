@@ -362,26 +362,22 @@ namespace BimPlusExcelIntegration.Classes
         /// </summary>
         public void SetWorkSheetName(Excel.Workbook workBook, Excel.Worksheet workSheet, string name, string model, Type tp)
         {
-            Excel.Worksheet existingSheet = GetExistingSheetByName(workBook, name, model);
+            Excel.Worksheet existingSheet = GetExistingSheetByName(workBook, name);
             if (existingSheet == null)
             {
                 workSheet.Name = name;
-                SetWorksheetProperty(workSheet, "Model", model);
-                SetWorksheetProperty(workSheet, "Type", tp.Name);
-                return;
             }
-            
-            if (existingSheet == null || !(existingSheet == workSheet && IsEmptyWorksheet(existingSheet)))
+            else if (!(existingSheet == workSheet && IsEmptyWorksheet(existingSheet)))
             {                
                 int sheetCounter = 0;
                 string newName;
-                // Tries name1, name2, ... until no sheet with that name and model exists, or the
-                // one found is this same sheet and still empty.
+                // Tries name1, name2, ... until no sheet with that name exists, or the one found
+                // is this same sheet and still empty.
                 do
                 {
                     sheetCounter++;
                     newName = name + sheetCounter.ToString();
-                    existingSheet = GetExistingSheetByName(workBook, newName, model);
+                    existingSheet = GetExistingSheetByName(workBook, newName);
 
                 }
                 while (existingSheet != null && !(IsEmptyWorksheet(existingSheet) && existingSheet == workSheet));
@@ -451,7 +447,7 @@ namespace BimPlusExcelIntegration.Classes
             return targetSheet;
         }
 
-        public Excel.Worksheet GetExistingSheetByName(Excel.Workbook workBook, string name, string model)
+        public Excel.Worksheet GetExistingSheetByName(Excel.Workbook workBook, string name)
         {
             name = name.ToLowerInvariant();
             foreach (object item in workBook.Sheets)

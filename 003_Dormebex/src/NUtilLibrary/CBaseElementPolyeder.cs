@@ -786,7 +786,7 @@ namespace Dormebex.NUtilLibrary
 						// Zero-length edges are removed from the face only; the edge itself stays
 						// in the list.
 						var li = Math.Abs(el.Edges_L[j]) - 1;
-						if (li >= edge.Count) return false;
+						if (Math.Abs(el.Edges_L[j]) > edge.Count) return false;
 						if (li < 0) continue;
 						var polyEdge = edge[li];
 
@@ -797,7 +797,6 @@ namespace Dormebex.NUtilLibrary
 							continue;
 						}
 
-						if (Math.Abs(el.Edges_L[j]) > edge.Count) return false;
 						if (polyEdge.begin < 1 || polyEdge.begin > point.Count) return false;
 						if (polyEdge.end < 1 || polyEdge.end > point.Count) return false;
 					}
