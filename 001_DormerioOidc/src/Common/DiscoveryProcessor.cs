@@ -52,12 +52,12 @@ internal static class DiscoveryProcessor
 
     private static async Task<DiscoveryDocumentResponse> ReadDiscoveryAsync(string url)
     {
-        using var tokenClient = new HttpClient();
+        using var httpClient = new HttpClient();
         var discoveryDocumentRequest = new DiscoveryDocumentRequest
         {
             Address = url
         };
-        return await tokenClient.GetDiscoveryDocumentAsync(discoveryDocumentRequest);
+        return await httpClient.GetDiscoveryDocumentAsync(discoveryDocumentRequest);
     }
 
 }

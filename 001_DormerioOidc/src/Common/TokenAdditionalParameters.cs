@@ -64,7 +64,7 @@ internal static class TokenAdditionalParameters
     {
         var split = tokenEx.Split(new[] { RefreshTokenSeparator }, StringSplitOptions.None);
         // Stays null when the token has no separator, and AddParameters then adds nothing.
-        Dictionary<string, string> customClaims = null!;
+        Dictionary<string, string>? customClaims = null;
         if(split.Length > 1)
         {
             customClaims = UnpackClaims(split[1]);
