@@ -372,7 +372,7 @@ namespace Dormebex.NUtilLibrary
                     }
 
                     // Norm des Normalen-Vektors ist der Flächeninhalt der Fläche.
-                    areaSurface += Math.Sqrt((double)((double)areaNorm.X * areaNorm.X + (double)areaNorm.Y * areaNorm.Y + (double)areaNorm.Z * areaNorm.Z));
+                    areaSurface += Math.Sqrt(areaNorm.X * areaNorm.X + areaNorm.Y * areaNorm.Y + areaNorm.Z * areaNorm.Z);
                 }
 
                 return areaSurface;

@@ -76,7 +76,7 @@ namespace Dormebex.NBase.Geometry2D
 
 			delta_x = xv - xb;
 			delta_y = yv - yb;
-			delta_gesamt = (Double) Math.Sqrt(delta_x * delta_x + delta_y * delta_y);
+			delta_gesamt = Math.Sqrt(delta_x * delta_x + delta_y * delta_y);
 			ErgWinkel.sinus = delta_y / delta_gesamt;
 			ErgWinkel.cosinus = delta_x / delta_gesamt;
 
@@ -287,7 +287,7 @@ namespace Dormebex.NBase.Geometry2D
 			/*	xv = aktuelle Kante; xvon_neu,... = Kante aus der Menge */
 
 			Winkel_t winkelaus, winkelzur;
-			Double toleranz = (Double) 0.0000001;
+			Double toleranz = 0.0000001;
 
 			// The set is full, so the new piece is dropped.
 			if (kantenzahl == MAX_TEILKANTEN)
@@ -351,13 +351,13 @@ namespace Dormebex.NBase.Geometry2D
 
 				// A shortening result leaves only one side with a remainder, so only that side is
 				// added again.
-				if (verschnitten != (Int32)ERSTE_KANTE_VERKUERZT_ZWEITE)
+				if (verschnitten != ERSTE_KANTE_VERKUERZT_ZWEITE)
 				{
 					kantenzahl = VereinigeKanten (kantenmenge, kantenzahl, letztKante,
 						xvon_neu, yvon_neu, xbis_neu, ybis_neu);
 				}
 
-				if (verschnitten != (Int32)ZWEITE_KANTE_VERKUERZT_ERSTE)
+				if (verschnitten != ZWEITE_KANTE_VERKUERZT_ERSTE)
 				{
 					kantenzahl = VereinigeKanten (kantenmenge, kantenzahl, neueKante,
 						xv_neu, yv_neu, xb_neu, yb_neu);
@@ -410,9 +410,9 @@ namespace Dormebex.NBase.Geometry2D
 				else
 				{
 					if (Math.Abs(xv)>Math.Abs(xb))
-						temp = ((Double)Math.Sqrt((xb*xb)+(yb*yb)));
+						temp = Math.Sqrt((xb*xb)+(yb*yb));
 					else
-						temp = ((Double)Math.Sqrt((xv*xv)+(yv*yv)));
+						temp = Math.Sqrt((xv*xv)+(yv*yv));
 				}
 
 				if (temp < kleinsterAbstand)
@@ -513,7 +513,7 @@ namespace Dormebex.NBase.Geometry2D
 				// dividing by zero.
 				if ((rhilf<toleranz) && (qhilf<toleranz))
 					continue;
-				hilf = (Double)Math.Sqrt(x_punkt*x_punkt + y_punkt*y_punkt);
+				hilf = Math.Sqrt(x_punkt*x_punkt + y_punkt*y_punkt);
 				Sinus = y_punkt/hilf;
 				Cosinus = x_punkt/hilf;
 				// kurz_eins is the perpendicular offset of the point from the edge line, and
