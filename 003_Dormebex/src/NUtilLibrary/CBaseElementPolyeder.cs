@@ -284,7 +284,6 @@ namespace Dormebex.NUtilLibrary
                 return;
 
 			// Replaces the whole Radius array, diameters included, with a copy of rd.
-			Radius = new CountArray(); 
 			Radius = (CountArray)rd.Clone();
 		}
 

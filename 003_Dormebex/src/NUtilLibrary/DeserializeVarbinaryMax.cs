@@ -56,8 +56,7 @@ namespace Dormebex.NUtilLibrary {
                         return totalCount;
                     }
                 }
-                catch( Exception ex ) {
-                    string message = ex.Message;
+                catch( Exception ) {
                     throw;
                 }
             }
@@ -209,7 +208,6 @@ namespace Dormebex.NUtilLibrary {
         /// <param name="count">defines how many doubles should be deserialized from the array</param>
         /// <returns></returns>
         public static double[] DeserializeDoubleArray( byte[] doubleArray , int count ) {
-            BinaryFormatter deserializer = new BinaryFormatter();
             MemoryStream memStream = null;
             double[] double_array = new double[count];
             try {
@@ -258,7 +256,6 @@ namespace Dormebex.NUtilLibrary {
         /// <param name="count">defines how many guids should be deserialized from the array</param>
         /// <returns></returns>
         public static Guid[] DeserializeGuidArray( byte[] guidArray , int count ) {
-            BinaryFormatter deserializer = new BinaryFormatter();
             MemoryStream memStream = null;
             Guid[] guid_array = new Guid[count];
             int GUID_SIZE = 16;
