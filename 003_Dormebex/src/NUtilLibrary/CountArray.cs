@@ -191,16 +191,16 @@ namespace Dormebex.NUtilLibrary
 		/// </summary>
 		public Int32 GetCounterObject(Int32 index)
 		{
-			int test = 0;
+			int normalIndex = 0;
 			for (int i = 0; i < m_Counter.Count; i++)
 			{
 				if (m_Counter[i]<0)
 				{ //this is special object
 					continue;
 				}
-				if (index == test)
+				if (index == normalIndex)
 					return m_Counter[i];
-				test++;
+				normalIndex++;
 			}
 			return 0;
 		}

@@ -178,7 +178,7 @@ namespace Dormebex.NUtilLibrary
             // Works on a clone. Faces are rebuilt, while edges and points are kept as they are.
             CBaseElementPolyeder pOut = (CBaseElementPolyeder)polyeder.Clone();
             pOut.face.Clear();
-            List<int> letFalle = new List<int>();
+            List<int> facesWithHoles = new List<int>();
             List<int> innen = new List<int>();
 
             //für alle Faces
@@ -220,7 +220,7 @@ namespace Dormebex.NUtilLibrary
                         {
                             // Marks the output face of an input face that still had edges after its
                             // closing edge.
-                            letFalle.Add(pOut.face.Count - 1);
+                            facesWithHoles.Add(pOut.face.Count - 1);
                         }
 
 
@@ -252,7 +252,7 @@ namespace Dormebex.NUtilLibrary
             {
                 // Faces are visited from the end so RemoveAt keeps the lower indexes valid. Any
                 // other face that shares an edge with a trailing loop is dropped.
-                if (letFalle.Contains(i_faceCopy))
+                if (facesWithHoles.Contains(i_faceCopy))
                     continue;
 
                 //... die erste Kante des Faces
@@ -332,16 +332,16 @@ namespace Dormebex.NUtilLibrary
             // nicht benutzte Kanten und Punkte
 
             // hole hier alle Kanten des Polyeders, die übrig sind
-            List<int> eines = new List<int>();
-            // eines collects the 0-based edge indexes still used by faces.
+            List<int> usedNumbers = new List<int>();
+            // usedNumbers collects the 0-based edge indexes still used by faces.
             foreach (CElementFace dieFace in pOut.face)
                 for (int i = 0; i < dieFace.Count; i++)
-                    if (!eines.Contains(Math.Abs(dieFace[i]) - 1))
-                        eines.Add(Math.Abs(dieFace[i]) - 1);
+                    if (!usedNumbers.Contains(Math.Abs(dieFace[i]) - 1))
+                        usedNumbers.Add(Math.Abs(dieFace[i]) - 1);
             removeEdges.Clear();
             for (int i = pOut.edge.Count - 1; i >= 0; i--)
             {
-                if (!eines.Contains(i))
+                if (!usedNumbers.Contains(i))
                     removeEdges.Add(i);
             }
             RemoveEdges(pOut, removeEdges);
@@ -350,25 +350,25 @@ namespace Dormebex.NUtilLibrary
 
             //Und lösche nicht benutzte Punkte
             //zuerst für alle Kanten alle Punkte merken. Danach alle Punkte löschen, die nicht in der Liste sind
-            eines.Clear();
-            // From here on eines holds 1-based point numbers, as stored in the edges.
+            usedNumbers.Clear();
+            // From here on usedNumbers holds 1-based point numbers, as stored in the edges.
             foreach (CElementEdge edge in pOut.edge)
             {
-                if (!eines.Contains(edge.begin))
-                { eines.Add(edge.begin); }
+                if (!usedNumbers.Contains(edge.begin))
+                { usedNumbers.Add(edge.begin); }
 
-                if (!eines.Contains(edge.end))
-                { eines.Add(edge.end); }
+                if (!usedNumbers.Contains(edge.end))
+                { usedNumbers.Add(edge.end); }
             }
 
-            eines.Sort();
-            eines.Reverse();
+            usedNumbers.Sort();
+            usedNumbers.Reverse();
 
             // Points are checked from the highest number down. Removing one only shifts higher
-            // numbers, which were already checked, so the values in eines stay valid for the rest.
+            // numbers, which were already checked, so the values in usedNumbers stay valid for the rest.
             for (int i_point = pOut.point.Count; i_point > 0; i_point--)
             {
-                if (!eines.Contains(i_point))
+                if (!usedNumbers.Contains(i_point))
                 {
                     pOut.point.RemoveAt(i_point - 1);
 
