@@ -101,9 +101,7 @@ namespace BimPlusExcelIntegration
             {
                 get
                 {
-                    //Get all custom attributes on _assembly and put them in an object array.
-                    var _customAttributes = _assembly.GetCustomAttributes(true);
-                    //Get all attributes of of type AssemblyTitleAttribute from the _customAttributes objext array.
+                    //Get all attributes of type AssemblyTitleAttribute of _assembly.
                     object[] attributes = _assembly.GetCustomAttributes(typeof(AssemblyTitleAttribute), false);
 
                     //Check and see if there are any elements contained in the AssemblyTitleAttribute object[] attributes variable.
@@ -220,9 +218,7 @@ namespace BimPlusExcelIntegration
             if (e.Category == UserPreferenceCategory.Locale)
             {
                 CultureInfo.CurrentCulture.ClearCachedData();
-                var cultureName = CultureInfo.CurrentCulture.DisplayName;
-
-                _cultureName = cultureName;
+                _cultureName = CultureInfo.CurrentCulture.DisplayName;
                 ExcelExporter.ShortDatePattern = GetExcelShortDatePattern();
                 MessageBoxHelper.ShowInformation("Please do not change the region settings at runtime of the Excel addin.\r\n\r\nThe formatting of the date values could be destroyed.", null);
             }
@@ -562,8 +558,7 @@ namespace BimPlusExcelIntegration
                             if (!_typePropertieValuesDictionary.TryGetValue(worksheetType, out properties))
                                 return;
 
-                            var sheet = activSheet;
-                            var changedItems = buildingTypeExporter.GetChangedItems(properties, sheet);
+                            var changedItems = buildingTypeExporter.GetChangedItems(properties, activSheet);
                             if (!StoreChangedTypeItems(properties.Keys.ToList(), worksheetType, changedItems, false, properties, true))
                                 ShowNoChangesMessage();
                             else
@@ -824,9 +819,8 @@ namespace BimPlusExcelIntegration
                     _webViewer.ObjectsZoomToFit(objectIds, true);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string errMessage = ex.Message;
             }            
         }
 
@@ -862,8 +856,7 @@ namespace BimPlusExcelIntegration
                         {
                             if (excelExporter is BuildingTypeExporter buildingTypeExporter)
                             {
-                                var sheet = activSheet;
-                                var changedItems = buildingTypeExporter.GetChangedItems(properties, sheet);
+                                var changedItems = buildingTypeExporter.GetChangedItems(properties, activSheet);
                                 if (StoreChangedTypeItems(null, worksheetType, changedItems, false))
                                 {
                                     if (!_deletedOrChangedTypeColumns.Contains(worksheetType))
@@ -955,7 +948,6 @@ namespace BimPlusExcelIntegration
             try
             {
                 List<DtoElementType> modelElementTypes = new List<DtoElementType>();
-                var typeDisciplineObjectsDictionary = new Dictionary<Type, List<DtObject>>(); 
                 layerTypeObjectsDictionary = new Dictionary<DbLayer, Dictionary<Type, List<DtObject>>>();
 
                 using (new TraceCodeTime("Load elements", "Import types"))
@@ -1553,9 +1545,8 @@ namespace BimPlusExcelIntegration
                                             showDeleteSheetsQuestion = false;
                                         }
                                     }
-                                    catch (Exception ex1)
+                                    catch (Exception)
                                     {
-                                        var message = ex1.Message;
                                         error = true;
                                     }
                                     if (!error)
@@ -1776,7 +1767,6 @@ namespace BimPlusExcelIntegration
             if (values.Count > 0)
             {
                 buildingTypeExporter.SaveBimPLusExcelAddInProperty();
-                var isBimPlusworkSheet = buildingTypeExporter.IsBimPlusWorkbook();
             }
 
             if (properties != null)

@@ -24,13 +24,13 @@ namespace BimPlusExcelIntegration.Classes
 
             _objectType = type;
             DtoTopology rootTopology;
-            using (var x1 = new TraceCodeTime("Load topology"))
+            using (new TraceCodeTime("Load topology"))
             {
                 rootTopology = integrationBase.ApiCore.Objects.GetTopology((Guid)model.TopologyDivisionId, false);
             }
 
             List<DtObject> objectList;
-            using (var x1 = new TraceCodeTime("Load objects"))
+            using (new TraceCodeTime("Load objects"))
             {
                 // The exception list grows when a load fails, so its size before the call tells
                 // whether this load added an error.
@@ -57,7 +57,7 @@ namespace BimPlusExcelIntegration.Classes
             
             _topologyList = new List<string>();
             
-            using (var x1 = new TraceCodeTime("BuildingStructure", "WalkThroughTheTree"))
+            using (new TraceCodeTime("BuildingStructure", "WalkThroughTheTree"))
             {
                 WalkThroughTheTree(rootTopology, "", type.Name, objectList, ref _topologyList);
             }

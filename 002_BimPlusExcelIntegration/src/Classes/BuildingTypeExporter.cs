@@ -339,9 +339,8 @@ namespace BimPlusExcelIntegration.Classes
 					{
 						if (attributDefinition.EnumDefinition is JObject jDictionary)
 						{
-							var d = JsonConvert.DeserializeObject(jDictionary.ToString(),
+							attributeValue.DropDownDictionary = JsonConvert.DeserializeObject(jDictionary.ToString(),
 								typeof(Dictionary<object, string>)) as Dictionary<object, string>;
-							attributeValue.DropDownDictionary = d;
 						}
 						else
 						{

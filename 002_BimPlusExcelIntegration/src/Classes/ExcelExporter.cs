@@ -294,7 +294,7 @@ namespace BimPlusExcelIntegration.Classes
                         return false;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -345,7 +345,7 @@ namespace BimPlusExcelIntegration.Classes
                     {
                         workSheet.Delete();
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
 
                     }
@@ -402,7 +402,7 @@ namespace BimPlusExcelIntegration.Classes
                         cell.Select();
                         return;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         return;
                     }
@@ -505,7 +505,7 @@ namespace BimPlusExcelIntegration.Classes
                 range.Validation.IgnoreBlank = true;
                 range.Validation.InCellDropdown = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 range.Validation.Delete();
                 return false;
@@ -601,7 +601,7 @@ namespace BimPlusExcelIntegration.Classes
         public static Excel.Range GetIdentityIdentifierRange(Excel.Range cells)
         {
             Excel.Range idRange = null;
-            using (TraceCodeTime trace = new TraceCodeTime("Search", "GetIdentityIdentifierRange", TracingLevel.Info))
+            using (new TraceCodeTime("Search", "GetIdentityIdentifierRange", TracingLevel.Info))
             {
                 foreach (Excel.Range cell in cells)
                 {
@@ -631,7 +631,7 @@ namespace BimPlusExcelIntegration.Classes
         {
             Excel.Range usedCells = null;
             try { usedCells = existingSheet.UsedRange.Cells; }
-            catch(Exception ex)
+            catch(Exception)
             {
             }
             return usedCells;
@@ -640,7 +640,7 @@ namespace BimPlusExcelIntegration.Classes
         public static List<Excel.Range> GetUsedCellsList(Excel.Worksheet existingSheet)
         {
             Excel.Range usedCellsRange = null;
-            using (var trace = new TraceCodeTime("GetUsedCells", "GetChangedItems", TracingLevel.Info))
+            using (new TraceCodeTime("GetUsedCells", "GetChangedItems", TracingLevel.Info))
             {
                 usedCellsRange = ExcelExporter.GetUsedCells(existingSheet);
             }
@@ -681,7 +681,7 @@ namespace BimPlusExcelIntegration.Classes
                     if(workSheet.Visible == XlSheetVisibility.xlSheetVisible )
                         ((Excel._Worksheet)workSheet).Select();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 couldSelectWorkSheet = false;
             }
@@ -774,8 +774,6 @@ namespace BimPlusExcelIntegration.Classes
             // it.
             if (idColumnIndicators.Count == 1)
             {
-                int startColumn = idColumnIndicators[0].Column;
-                int startRow = idColumnIndicators[0].Row;
                 storedConnectorData.IdRange = idColumnIndicators[0];
             }
             else //in edit mode, columns may be hidden, so the _identityIdentifier may not be saved

@@ -65,7 +65,7 @@ namespace BimPlusExcelIntegration.Classes
             }
             List<Worksheet> sheets = ExcelExporter.GetWorksheets(Wb);
             ExcelExporter excelExporter = new ExcelExporter(Application, true);
-            using (var saveLogProp = new TraceCodeTime("SaveSheetProperties","SavedSheetsConnector",TracingLevel.Info))
+            using (new TraceCodeTime("SaveSheetProperties","SavedSheetsConnector",TracingLevel.Info))
             { 
                 if (containsSheet && currentSheet!=null)
                 {
@@ -192,7 +192,7 @@ namespace BimPlusExcelIntegration.Classes
                                             List < Range> valueCell = usedRanges.Where(c => c.Row == (idRangeRow)).ToList();
 
 
-                                            using (var saveLogProp1 = new TraceCodeTime("Test","SavedSheetsConnector", TracingLevel.Info))
+                                            using (new TraceCodeTime("Test","SavedSheetsConnector", TracingLevel.Info))
                                             {
                                                 foreach (BuildingTypeExporter.AttributeValue attributeValue in allAttributeValues)
                                                 {
