@@ -245,9 +245,9 @@ namespace BimPlusExcelIntegration
             /// <param name="application">The application.</param>
             public DateFormatComponentCodes(Application application)
             {
-                Year = (char)application.get_International(XlApplicationInternational.xlYearCode).ToString()[0];
-                Month = (char)application.get_International(XlApplicationInternational.xlMonthCode).ToString()[0];
-                Day = (char)application.get_International(XlApplicationInternational.xlDayCode).ToString()[0];
+                Year = application.get_International(XlApplicationInternational.xlYearCode).ToString()[0];
+                Month = application.get_International(XlApplicationInternational.xlMonthCode).ToString()[0];
+                Day = application.get_International(XlApplicationInternational.xlDayCode).ToString()[0];
             }
             public char Year { get; }
 

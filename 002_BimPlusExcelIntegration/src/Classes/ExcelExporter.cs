@@ -899,7 +899,7 @@ namespace BimPlusExcelIntegration.Classes
             changeRowValues = false;
             string[] subStringsBrackets = returnValue.Split(new Char[] { '(', ')' });
             int modulo = subStringsBrackets.Length % 2;
-            int halfCount = (int)subStringsBrackets.Length / 2;
+            int halfCount = subStringsBrackets.Length / 2;
             if (modulo == 1)
             {
                 string newFormulaStart = "";
