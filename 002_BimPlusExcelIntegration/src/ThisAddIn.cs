@@ -146,13 +146,13 @@ namespace BimPlusExcelIntegration
             ExcelExporter.ShortDatePattern = GetExcelShortDatePattern();
 
             // Versions Check
-            var aU = new AutoUpdate("https://updates.example/Shop/prod/bimplus/Bimplus_Excel_AddIn.info",
-                                   "https://updates.example/Shop/prod/bimplus/Bimplus_Excel_AddIn.exe",
-                                   "\\Bimplus_Excel_AddIn.exe",
-                                   new StartDownLoadClass(this), null)
+            var autoUpdate = new AutoUpdate("https://updates.example/Shop/prod/bimplus/Bimplus_Excel_AddIn.info",
+                                           "https://updates.example/Shop/prod/bimplus/Bimplus_Excel_AddIn.exe",
+                                           "\\Bimplus_Excel_AddIn.exe",
+                                           new StartDownLoadClass(this), null)
             { Window = this };
-            aU.DownloadUpdateCompleted += AutoUpdate_DownloadUpdateCompleted;
-            aU.StartDownload();
+            autoUpdate.DownloadUpdateCompleted += AutoUpdate_DownloadUpdateCompleted;
+            autoUpdate.StartDownload();
 
             // Install WebViewRuntime
             if (Webview2RuntimeNotInstalled())

@@ -251,8 +251,8 @@ namespace BimPlusExcelIntegration
                     {
                         // Reverse lookup by reference: the selected items are the same objects
                         // stored as values in this layer's dictionary.
-                        var t = dict.FirstOrDefault(x => x.Value == item).Key;
-                        Result.Add(t, item);
+                        var type = dict.FirstOrDefault(x => x.Value == item).Key;
+                        Result.Add(type, item);
                     }
                 }
             }

@@ -64,31 +64,31 @@ namespace BimPlusExcelIntegration.Classes
 
             var buildingStructureList = new List<string[]>();
             var errorList = new List<string>();
-            foreach (var str in _topologyList)
+            foreach (var path in _topologyList)
             {
-                var list2 = str.Split(new[] {_separator});
+                var segments = path.Split(new[] {_separator});
                 // Only paths whose last segment is the Id of a loaded object become rows;
                 // level-only paths and type-name paths are set aside.
-                if (Guid.TryParse(list2[list2.Length - 1], out var guid) && objIdLookup.Contains(guid) == true)
+                if (Guid.TryParse(segments[segments.Length - 1], out var guid) && objIdLookup.Contains(guid) == true)
                 {
-                    buildingStructureList.Add(list2);
+                    buildingStructureList.Add(segments);
                 }
                 else
                 {
-                    errorList.Add(str);
+                    errorList.Add(path);
                 }
             }
             
             BuildingStructureList = new List<string[]>();
             for (var i = 0; i < buildingStructureList.Count; i++)
             {
-                var source = buildingStructureList[i].ToList<string>();
-                var str2 = source.Last<string>();
+                var row = buildingStructureList[i].ToList<string>();
+                var lastSegment = row.Last<string>();
 
                 // Trailing Id segments are stripped so only level names remain, and each object
                 // gets the row index as its OrderNumber. For example, "Site|Storey 1|<id>" at
                 // index 4 gives the row ["Site","Storey 1"] and OrderNumber 4.
-                while (Guid.TryParse(str2, out var item))
+                while (Guid.TryParse(lastSegment, out var item))
                 {
                     var dtObject = Enumerable.FirstOrDefault<DtObject>(objectList, x => x.Id == item);
                     if (dtObject != null)
@@ -96,11 +96,11 @@ namespace BimPlusExcelIntegration.Classes
                         dtObject.OrderNumber = i;
                     }
 
-                    source.Remove(str2);
-                    str2 = source.Last<string>();
+                    row.Remove(lastSegment);
+                    lastSegment = row.Last<string>();
                 }
 
-                BuildingStructureList.Add(source.ToArray());
+                BuildingStructureList.Add(row.ToArray());
             }
 
             // Objects never reached in the tree have no OrderNumber and take objectList.Count as
@@ -110,16 +110,16 @@ namespace BimPlusExcelIntegration.Classes
             // Rows can differ in length, so the longest one sets the column count. With no rows it
             // is 0.
             Depth = (BuildingStructureList.Count > 0) ? Enumerable.Max<string[]>(BuildingStructureList, a => a.Length) : 0;
-            var list3 = new List<string>();
-            var str3 = "Level ";
+            var levelNames = new List<string>();
+            var levelPrefix = "Level ";
             for (var j = 0; j < Depth; j++)
             {
                 // The prefix already ends in a space, so Depth 2 gives "Level 1" and "Level 2".
-                var item = string.Format("{0}{1}", str3, j + 1);
-                list3.Add(item);
+                var item = string.Format("{0}{1}", levelPrefix, j + 1);
+                levelNames.Add(item);
             }
 
-            BuildingStructures = list3;
+            BuildingStructures = levelNames;
         }
 
         /// <summary>
@@ -135,109 +135,109 @@ namespace BimPlusExcelIntegration.Classes
 
             if ((topology != null) && (topology.Children != null) && ((topology.Children as List<DtoTopology>).Count > 0))
             {
-                foreach (var topology2 in topology.Children)
+                foreach (var child in topology.Children)
                 {
-                    if (topology2.Type == "TopologyDivision")
+                    if (child.Type == "TopologyDivision")
                     {
-                        string str = null;
+                        string path = null;
                         if (!string.IsNullOrEmpty(name))
                         {
-                            str = name + _separator + topology2.Name;
+                            path = name + _separator + child.Name;
                         }
                         else
                         {
-                            str = topology2.Name;
+                            path = child.Name;
                         }
 
-                        list.Add(str);
-                        if (topology2.Children != null)
+                        list.Add(path);
+                        if (child.Children != null)
                         {
-                            WalkThroughTheTree(topology2, str, type, objectList, ref list);
+                            WalkThroughTheTree(child, path, type, objectList, ref list);
                         }
                     }
-                    else if (topology2.Type == "Topology")
+                    else if (child.Type == "Topology")
                     {
-                        string str2;
+                        string path;
                         if (!string.IsNullOrEmpty(name))
                         {
-                            str2 = name + _separator + topology2.Name;
+                            path = name + _separator + child.Name;
                         }
                         else
                         {
-                            str2 = topology2.Name;
+                            path = child.Name;
                         }
 
-                        list.Add(str2);
+                        list.Add(path);
                         if (topology.Children != null)
                         {
-                            WalkThroughTheTree(topology2, str2, type, objectList, ref list);
+                            WalkThroughTheTree(child, path, type, objectList, ref list);
                         }
                     }
-                    else if (topology2.Type == "TopologyItem")
+                    else if (child.Type == "TopologyItem")
                     {
-                        string str3;
+                        string path;
                         if (!string.IsNullOrEmpty(name))
                         {
-                            str3 = name + _separator + topology2.Name;
+                            path = name + _separator + child.Name;
                         }
                         else
                         {
-                            str3 = topology2.Name;
+                            path = child.Name;
                         }
 
-                        list.Add(str3);
+                        list.Add(path);
                         if (topology.Children != null)
                         {
-                            WalkThroughTheTree(topology2, str3, type, objectList, ref list);
+                            WalkThroughTheTree(child, path, type, objectList, ref list);
                         }
                     }
                     else
                     {
-                        string str4 = null;
-                        if (((topology2.Type != "TopologyDivision") && (topology2.Type != "Topology")) &&
-                            ((topology2.Type != "TopologyItem") && (topology2.Id != Guid.Empty)))
+                        string path = null;
+                        if (((child.Type != "TopologyDivision") && (child.Type != "Topology")) &&
+                            ((child.Type != "TopologyItem") && (child.Id != Guid.Empty)))
                         {
                             // Other nodes end their path in their type name, replaced below by
                             // their Id when they are of the chosen type or their first child is a
                             // loaded object.
-                            str4 = name + _separator + topology2.Type;
+                            path = name + _separator + child.Type;
                         }
 
-                        if ((!string.IsNullOrEmpty(name) && (topology2 != null)) && ((topology2.Id != Guid.Empty) &&
-                                                                                     (topology2.Type == _objectType.Name)))
+                        if ((!string.IsNullOrEmpty(name) && (child != null)) && ((child.Id != Guid.Empty) &&
+                                                                                 (child.Type == _objectType.Name)))
                         {
-                            str4 = name + _separator + topology2.Id;
+                            path = name + _separator + child.Id;
                         }
 
-                        if (!string.IsNullOrEmpty(name) && (topology2.Children != null))
+                        if (!string.IsNullOrEmpty(name) && (child.Children != null))
                         {
-                            var list2 = Enumerable.ToList<DtoTopology>(topology2.Children);
-                            if ((topology2.Children != null) && (list2.Count > 0))
+                            var children = Enumerable.ToList<DtoTopology>(child.Children);
+                            if ((child.Children != null) && (children.Count > 0))
                             {
-                                var topology3 = list2[0];
-                                if ((Enumerable.FirstOrDefault<DtObject>(objectList, o => o.Id == topology3.Id) !=
-                                     null) && (topology3.Type == topology3.Type))
+                                var firstChild = children[0];
+                                if ((Enumerable.FirstOrDefault<DtObject>(objectList, o => o.Id == firstChild.Id) !=
+                                     null) && (firstChild.Type == firstChild.Type))
                                 {
-                                    str4 = name + _separator + topology2.Id;
+                                    path = name + _separator + child.Id;
                                 }
                             }
                         }
                         else
                         {
                             // At the top level such a node contributes its Name alone.
-                            str4 = topology2.Name;
+                            path = child.Name;
                         }
 
-                        if (str4 != null)
+                        if (path != null)
                         {
-                            list.Add(str4);
+                            list.Add(path);
                         }
 
                         // Nodes of the chosen type are leaves here, so the walk does not descend
                         // into them.
-                        if ((topology2.Type != _objectType.Name) && (topology.Children != null))
+                        if ((child.Type != _objectType.Name) && (topology.Children != null))
                         {
-                            WalkThroughTheTree(topology2, str4, type, objectList, ref list);
+                            WalkThroughTheTree(child, path, type, objectList, ref list);
                         }
                     }
                 }

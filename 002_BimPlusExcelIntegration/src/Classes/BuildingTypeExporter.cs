@@ -2207,7 +2207,7 @@ namespace BimPlusExcelIntegration.Classes
 				for (var i = 0; i < attributes.Count; i++)
 				{
 					var attributeName = attributes[i];
-					var groe = group[i];
+					var groupCell = group[i];
 
 					if (attributeName.Value != null)
 					{
@@ -2216,9 +2216,9 @@ namespace BimPlusExcelIntegration.Classes
 						var column = attributeName.Column;
 						string groupName = null;
 
-						if (groe.Value != null)
+						if (groupCell.Value != null)
 						{
-							groupName = (string) groe.Value;
+							groupName = (string) groupCell.Value;
 							currentGroup = groupName;
 						}
 						else

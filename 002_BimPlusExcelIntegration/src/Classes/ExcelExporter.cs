@@ -495,7 +495,7 @@ namespace BimPlusExcelIntegration.Classes
         public static bool CreateDropDown(Excel.Range range, List<string> items)
         {
             string separator = CultureInfo.CurrentCulture.TextInfo.ListSeparator;
-            bool w = (separator == "," || separator == ";");
+            bool separatorIsCommaOrSemicolon = (separator == "," || separator == ";");
             string flatList = String.Join(separator, items.ToArray());
             RemoveEmptyFirstItem(ref flatList, separator);
             range.Validation.Delete();
@@ -516,7 +516,7 @@ namespace BimPlusExcelIntegration.Classes
             {
 
 
-                if (!w)
+                if (!separatorIsCommaOrSemicolon)
                 {
                     separator = ",";
                 }

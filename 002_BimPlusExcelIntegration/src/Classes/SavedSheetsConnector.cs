@@ -96,14 +96,14 @@ namespace BimPlusExcelIntegration.Classes
                         projIdCell.Value = _projectId.ToString();
                         projIdCell.Locked = true;
                         i += 1;
-                        int u = 0;
+                        int sheetNumber = 0;
                         foreach (Worksheet sheet in Wb.Sheets.OfType<Worksheet>())
                         {
-                            // u counts every worksheet, including sheets without an identifier
-                            // range and InternalData itself, so the stored sheet number is the
-                            // sheet's 1-based position among the worksheets, not a running count
-                            // of exported sheets.
-                            u++;
+                            // sheetNumber counts every worksheet, including sheets without an
+                            // identifier range and InternalData itself, so the stored sheet number
+                            // is the sheet's 1-based position among the worksheets, not a running
+                            // count of exported sheets.
+                            sheetNumber++;
                             var idRange = ExcelExporter.GetIdentityIdentifierRange(sheet.UsedRange);
                             if (idRange!=null && idRange.Column >= 1 && idRange.Row >= 1)
                             {
@@ -121,7 +121,7 @@ namespace BimPlusExcelIntegration.Classes
                                     var issueExporter = itemExporter as IssueExporter;
                                     string objecType = null;
 
-                                    savingSheet.Cells[i, SheetNumberColumn] = u;
+                                    savingSheet.Cells[i, SheetNumberColumn] = sheetNumber;
                                     savingSheet.Cells[i, SheetNameColumn] = sheet.Name;
                                     if (btExporter != null) objecType = btExporter.Type.ToString();
                                     else objecType = typeof(DtoIssue).ToString();
@@ -176,7 +176,7 @@ namespace BimPlusExcelIntegration.Classes
                                             int minRow = firstAttributeGroups.Values.DefaultIfEmpty().Min();
 
                                             // Zeile für die Überschrift
-                                            savingSheet.Cells[i, SheetNumberColumn] = u;
+                                            savingSheet.Cells[i, SheetNumberColumn] = sheetNumber;
                                             savingSheet.Cells[i, SheetNameColumn] = sheet.Name;
                                             savingSheet.Cells[i, SheetObjecTypeColumn] = objecType;
                                             savingSheet.Cells[i, SheetTypeColumn] = MinHeadlineNumber;
@@ -197,7 +197,7 @@ namespace BimPlusExcelIntegration.Classes
                                                 foreach (BuildingTypeExporter.AttributeValue attributeValue in allAttributeValues)
                                                 {
                                                     {
-                                                        savingSheet.Cells[i, SheetNumberColumn] = u;
+                                                        savingSheet.Cells[i, SheetNumberColumn] = sheetNumber;
                                                         savingSheet.Cells[i, SheetNameColumn] = sheet.Name;
                                                         savingSheet.Cells[i, SheetObjecTypeColumn] = objecType;
                                                         savingSheet.Cells[i, SheetTypeColumn] = AttributeName;
@@ -245,7 +245,7 @@ namespace BimPlusExcelIntegration.Classes
                                     {
                                         foreach (string propertyName in issueExporter.GetPropertyNames())
                                         {
-                                            savingSheet.Cells[i, SheetNumberColumn] = u;
+                                            savingSheet.Cells[i, SheetNumberColumn] = sheetNumber;
                                             savingSheet.Cells[i, SheetNameColumn] = sheet.Name;
                                             savingSheet.Cells[i, SheetObjecTypeColumn] = objecType;
                                             savingSheet.Cells[i, SheetTypeColumn] = AttributeName;
